@@ -1,0 +1,9 @@
+namespace Almetec.Core.Services.Timeline;
+
+public enum TimelineCaptureReason
+{
+    StepCheckpoint,
+    TurnCommit,
+    ManualChange,
+    BeforeRestore,
+}

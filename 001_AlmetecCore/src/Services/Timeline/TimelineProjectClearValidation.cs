@@ -1,0 +1,8 @@
+namespace Almetec.Core.Services.Timeline;
+
+public enum TimelineProjectClearValidation
+{
+    Allowed,
+    MissingTargetRepository,
+    RepositoryMismatch,
+}
