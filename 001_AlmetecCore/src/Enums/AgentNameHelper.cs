@@ -6,7 +6,7 @@ public static class AgentNameHelper
     /// Undefined enum values map to "orchestrator". The converter below writes through this method,
     /// so the two stay in step.
     /// </summary>
-    public static string ToSnakeCase(AgentName value) => value switch
+    public static string ToSnakeCase(this AgentName value) => value switch
     {
         AgentName.Orchestrator => "orchestrator",
         AgentName.CommandCreator => "command_creator",

@@ -4,14 +4,6 @@ using Almetec.Core.Enums;
 
 namespace Almetec.Core.Models;
 
-/// <summary>Discriminator for entries in conversation display history.</summary>
-public enum DisplayMessageKind
-{
-    Message,
-    CompactionMarker,
-    BackgroundTaskMarker
-}
-
 public static class DisplayMessageKindExtensions
 {
     /// <summary>

@@ -84,7 +84,7 @@ public class AlmetecClient : IAlmetecClient
         _settings.UserEmail = email;
         _settings.Save();
 
-        return new LoginResult(true);
+        return new LoginResult(true, string.Empty);
     }
 
     public async Task<bool> RefreshTokenAsync(CancellationToken ct = default)

@@ -146,7 +146,7 @@ public class AgentViewModel : ViewModelBase
             var capturedConversationId = capturedState.Id;
 
             var turnContext = await BuildCompactTurnContextAsync(CancellationToken.None);
-            var request = capturedState.BuildRequest(_platform, turnContext, tools: null);
+            var request = capturedState.BuildRequest(_platform, turnContext);
 
             var response = await Client.CompactAsync(request);
 

@@ -22,7 +22,7 @@ public sealed record BackgroundTaskDisplayItem
     /// A task already asked to stop still counts as cancellable, so the cancel control stays
     /// available until the task finishes.
     /// </summary>
-    public bool CanCancel => Status is BackgroundTaskStatus.Running or BackgroundTaskStatus.CancelRequested;
+    public bool CanCancel => Status is BackgroundTaskStatus.Running or BackgroundTaskStatus.CancellationRequested;
 
     public static BackgroundTaskDisplayItem FromSnapshot(BackgroundTaskSnapshot snapshot) => new()
     {

@@ -233,13 +233,12 @@ public class CommandViewModel : ViewModelBase
         OnMessageAdded(MessageRole.User, input);
 
         await RunRequestAsync(
-            userMessageForService: input,
-            mode: ConversationMode.CommandChat,
-            cameraState: null,
+            prompt: input,
+            mode: ConversationMode.Command,
             commandId: EditingCommandId,
             commandName: ActiveCommandName,
-            context: _codePair.ParamCode,
-            usings: ActiveState.CurrentUsings);
+            currentCode: _codePair.ParamCode,
+            currentUsings: ActiveState.CurrentUsings);
     }
 
     protected override void OnAgenticContextCompacted(object? sender, ConversationCompactedEventArgs e)
@@ -296,13 +295,12 @@ public class CommandViewModel : ViewModelBase
             : ActiveCommandName;
 
         return RunRequestAsync(
-            userMessageForService: string.Empty,
-            mode: ConversationMode.CommandChat,
-            cameraState: null,
+            prompt: string.Empty,
+            mode: ConversationMode.Command,
             commandId: EditingCommandId,
             commandName: commandName,
-            context: _codePair.ParamCode,
-            usings: state.CurrentUsings);
+            currentCode: _codePair.ParamCode,
+            currentUsings: state.CurrentUsings);
     }
 
     private void OnCreate()

@@ -3,12 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Input;
 using Almetec.Core.Enums;
-using Almetec.Core.MessageContent;
 using Almetec.Core.Models;
 using Almetec.Core.Models.Api;
 using Almetec.Core.Models.Events;
 using Almetec.Core.Services;
-using Almetec.Core.Services.Chat;
 using Almetec.Core.Services.Execution;
 using Almetec.Core.Services.Timeline;
 
@@ -694,7 +692,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable, IChat
             return Array.Empty<BackgroundTaskDisplayItem>();
         }
 
-        IReadOnlyList<Almetec.Core.Services.Execution.BackgroundTasks.BackgroundTaskSnapshot> snapshots =
+        IReadOnlyList<Almetec.Core.Services.Execution.BackgroundTaskSnapshot> snapshots =
             AgenticService.GetBackgroundTaskSnapshots(state.Id);
         return BackgroundTaskDisplayItem.FromSnapshots(snapshots);
     }

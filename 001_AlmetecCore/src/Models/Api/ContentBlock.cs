@@ -14,3 +14,9 @@ public sealed class ToolResultContentBlock : ContentBlock
     [JsonPropertyName("content")] public string Content { get; init; } = "";
     [JsonPropertyName("is_error")] public bool IsError { get; init; }
 }
+
+public sealed class TextBlock : ContentBlock
+{
+    [JsonPropertyName("type")] public string Type => "text";
+    [JsonPropertyName("text")] public string Text { get; init; } = "";
+}

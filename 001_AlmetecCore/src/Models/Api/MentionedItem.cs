@@ -29,3 +29,14 @@ public sealed class MentionedElement : MentionedItem
     [JsonIgnore] public override string DisplayName => FamilyName is null ? $"Element {UniqueId[^8..]}" : $"{FamilyName}: {TypeName}";
     [JsonIgnore] public override string Category => CategoryName ?? "Unknown";
 }
+
+public sealed class MentionedObject : MentionedItem
+{
+    [JsonPropertyName("guid")] public string Guid { get; set; } = string.Empty;
+    [JsonPropertyName("type")] public string Type { get; set; } = string.Empty;
+    [JsonPropertyName("layer")] public string? Layer { get; set; }
+
+    [JsonIgnore] public override string Id => Guid;
+    [JsonIgnore] public override string DisplayName => Layer is null ? Type : $"{Type} ({Layer})";
+    [JsonIgnore] public override string Category => Type;
+}

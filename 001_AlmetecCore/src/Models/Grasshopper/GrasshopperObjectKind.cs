@@ -3,13 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Almetec.Core.Models.Grasshopper;
 
-public enum GrasshopperObjectKind
-{
-    Component,
-    FloatingParameter,
-    Special
-}
-
 /// <summary>
 /// Read matches case-insensitively, so "floatingParameter" and "FloatingParameter" both work;
 /// unknown or missing values become Component.

@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Almetec.Core.Constants;
 using Almetec.Core.Enums;
-using Almetec.Core.Extensions;
+using Almetec.Core.Services.Tools;
 using Almetec.Core.Helpers;
 using Almetec.Core.Models;
 using Almetec.Core.Models.Api;
@@ -566,7 +566,7 @@ public class AgenticService : IAgenticService
                 FinalizeStreamingIfNeeded();
                 // The fallback message covers the case where the helper returns null for
                 // "max_steps".
-                var maxStepsMessage = TurnRunnerHelper.GetCompletionMessage("max_steps") ?? "Maximum turns reached.";
+                var maxStepsMessage = TurnRunnerHelper.GetCompletionMessage("max_steps", null, false) ?? "Maximum turns reached.";
                 CompleteTurn("max_steps", maxStepsMessage);
                 break;
             case LoopOutcome.Cancelled:
@@ -767,7 +767,7 @@ public class AgenticService : IAgenticService
 
         if (snapshot.HasMentionedItems)
         {
-            if (_platform == Platform.ACad)
+            if (_platform == Platform.Rhino)
             {
                 var acadObjects = snapshot.MentionedItems!.OfType<MentionedObject>().ToList();
                 if (acadObjects.Count > 0)

@@ -177,7 +177,7 @@ public sealed class BackgroundTaskRegistry
                 return new BackgroundTaskGuidanceResult(BackgroundTaskGuidanceDisposition.NotFound, null, null);
             }
 
-            // Guidance for a live task is queued; Closed means the queue refused it, for example
+            // Guidance for a live task is queued; Completing means the queue refused it, for example
             // after the task drained it for completion.
             if (entry.Status is BackgroundTaskStatus.Running or BackgroundTaskStatus.Resuming)
             {
@@ -188,7 +188,7 @@ public sealed class BackgroundTaskRegistry
                 }
 
                 return new BackgroundTaskGuidanceResult(
-                    enqueued ? BackgroundTaskGuidanceDisposition.Enqueued : BackgroundTaskGuidanceDisposition.Closed,
+                    enqueued ? BackgroundTaskGuidanceDisposition.Enqueued : BackgroundTaskGuidanceDisposition.Completing,
                     CreateSnapshotUnsafe(entry),
                     null);
             }

@@ -776,16 +776,16 @@ public class ToolExecutor : IToolExecutor
 
         // Restore is limited to checkpoint-tier entries whose turn id parses and equals the
         // current turn, so the model cannot roll back earlier turns.
-        if (target.Tier != Services.Timeline.TimelineTier.Checkpoint
+        if (target.Tier != Almetec.Core.Timeline.TimelineTier.Checkpoint
             || !Guid.TryParse(target.TurnId, out var checkpointTurnId)
             || checkpointTurnId != turnId)
         {
             return TimelineError(tool, "timeline_restore can only target checkpoints created in the current turn. Use timeline_log to list them.");
         }
 
-        // The update is confirmed up front because the checks above already bound the target to
+        // The current state is captured first because the checks above already bound the target to
         // this turn.
-        var restoreRequest = new Services.Timeline.TimelineRestoreRequest(checkpointId, ConfirmCommitUpdate: true);
+        var restoreRequest = new Services.Timeline.TimelineRestoreRequest(checkpointId, CaptureCurrentStateFirst: true);
         var result = await _timelineService.RestoreAsync(restoreRequest, ct).ConfigureAwait(false);
         var payload = new TimelineRestorePayload
         {

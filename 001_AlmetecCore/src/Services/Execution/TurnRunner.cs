@@ -5,7 +5,7 @@ using Almetec.Core.Models;
 using Almetec.Core.Models.Api;
 using Almetec.Core.Enums;
 using Almetec.Core.Helpers;
-using Almetec.Core.Services.Transport;
+using Almetec.Core.Services.Tools;
 
 namespace Almetec.Core.Services.Execution;
 
@@ -841,7 +841,7 @@ public class TurnRunner
                     delegateDepth + 1,
                     backgroundExecution).ConfigureAwait(false);
 
-                if (result.Outcome != LoopOutcome.Completed)
+                if (result.Outcome != LoopOutcome.Complete)
                     break;
 
                 // Guidance that arrived while completing keeps the sub-agent running
@@ -955,9 +955,8 @@ public class TurnRunner
     {
         // Lists only tasks still occupying a slot, so the model knows which ids to wait for.
         var activeTaskIds = _taskRegistry.GetSnapshots(conversationId)
-            .Where(snapshot => snapshot.Status is BackgroundTaskStatus.Pending
-                or BackgroundTaskStatus.Running
-                or BackgroundTaskStatus.Completing)
+            .Where(snapshot => snapshot.Status is BackgroundTaskStatus.Running
+                or BackgroundTaskStatus.Resuming)
             .Select(snapshot => snapshot.TaskId.ToString("D"))
             .ToList();
 

@@ -52,3 +52,18 @@ public sealed record TimelineCaptureResult(
 	TimelineCapturePayload Payload,
 	bool Forked,
 	string? NewBranchUuid);
+
+/// <summary>
+/// Asks the adapter to give every document item a timeline identity; existing ids are kept when
+/// PreserveExistingIds is set.
+/// </summary>
+public sealed record TimelineIdentityRequest(bool PreserveExistingIds);
+
+/// <summary>
+/// The document the identities belong to, with the ids newly assigned and the duplicates given
+/// a new id.
+/// </summary>
+public sealed record TimelineIdentityReport(
+	TimelineDocumentIdentity Document,
+	IReadOnlyList<string> AssignedIdentityIds,
+	IReadOnlyList<string> ReassignedDuplicateIdentityIds);

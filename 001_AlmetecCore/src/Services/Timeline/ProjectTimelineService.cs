@@ -1,18 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Almetec.Core.Commands.Entities;
-using Almetec.Core.Commands.History;
-using Almetec.Core.Commands.Timeline;
-using Almetec.Core.Dtos;
-using Almetec.Core.Entities;
 using Almetec.Core.Enums;
 using Almetec.Core.Models;
-using Almetec.Core.Models.AST;
-using Almetec.Core.Services.Dotbim;
-using Almetec.Core.Services.Entities;
-using Almetec.Core.Services.History;
-using Almetec.Core.Services.Network;
-using Almetec.Core.Utils;
 
 namespace Almetec.Core.Services.Timeline;
 

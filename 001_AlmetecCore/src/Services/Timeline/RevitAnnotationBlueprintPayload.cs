@@ -34,3 +34,7 @@ public sealed record RevitAnnotationBlueprintPayload(
     public const string Format =
         "application/vnd.almetec.timeline.revit-annotation+json;version=1";
 }
+
+public sealed record RevitIndependentTagAnnotation(string? Text = null);
+
+public sealed record RevitTextNoteAnnotation(string? Text = null);

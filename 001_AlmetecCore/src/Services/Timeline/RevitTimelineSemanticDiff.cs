@@ -45,7 +45,7 @@ public static class RevitTimelineSemanticDiff
                     TimelineDiffKind.Added,
                     identityId,
                     afterObject.Label,
-                    Before: null,
+                    BeforeSummary: null,
                     AfterSummary: AddedSummary));
                 continue;
             }
@@ -290,7 +290,7 @@ public static class RevitTimelineSemanticDiff
     }
 
     private static string? GetSheetScheduleName(SheetScheduleBlueprintPayload payload)
-        => payload.Kind == RevitSheetScheduleKind.Sheet
+        => payload.Kind == RevitTimelineSheetScheduleKind.Sheet
             ? Normalize(payload.Sheet?.SheetNumber) ?? Normalize(payload.Sheet?.Name)
             : Normalize(payload.Schedule?.Name);
 

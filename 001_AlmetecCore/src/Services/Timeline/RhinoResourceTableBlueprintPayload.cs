@@ -42,6 +42,29 @@ public sealed record RhinoRenderContentDefinition(
     string? Notes = null,
     string? Tags = null);
 
+public sealed record RhinoLinetypeDefinition(
+    string NativeJson,
+    double PatternLength,
+    int SegmentCount,
+    string LineCapStyle,
+    string LineJoinStyle,
+    double Width,
+    string WidthUnits,
+    bool AlwaysModelDistances,
+    bool IsPatternLocked);
+
+public sealed record RhinoHatchPatternDefinition(
+    string NativeJson,
+    string? Description,
+    string FillType,
+    int HatchLineCount);
+
+public sealed record RhinoDimensionStyleDefinition(
+    string NativeJson,
+    string? ParentStyleRef,
+    string? ParentStyleName,
+    string? FontFaceName);
+
 /// <summary>
 /// NativeJson travels alongside the scalar color and finish values, so both copies can disagree.
 /// </summary>

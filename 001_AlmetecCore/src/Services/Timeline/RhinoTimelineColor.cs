@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Almetec.Core.Domain.Interfaces;
-using Almetec.Core.Domain.ValueObjects;
-using Almetec.Core.Execution.Timeline;
 using IOFile = System.IO.File;
 
 namespace Almetec.Core.Services.Timeline;

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Almetec.Core.Services.Helper;
 
 namespace Almetec.Core.Services.Timeline;
 

@@ -33,8 +33,8 @@ public static class TimelineIdentityReconcilePlanner
         }
 
         var restore = new HashSet<string>(StringComparer.Ordinal);
-        // Decisions follow restore-list order: ids already active get Overwrite, and the rest get
-        // Add. Example: active {a, b} and restore {b, c} give b Overwrite, c Add, and orphan a.
+        // Decisions follow restore-list order: ids already active get Modify, and the rest get
+        // Add. Example: active {a, b} and restore {b, c} give b Modify, c Add, and orphan a.
         var decisions = new List<TimelineIdentityRestoreDecision>(restoreIdentityIds.Count);
         foreach (var id in restoreIdentityIds)
         {
@@ -42,7 +42,7 @@ public static class TimelineIdentityReconcilePlanner
             if (!restore.Add(id)) throw new InvalidOperationException($"Duplicate Timeline restore identity: {id}");
             decisions.Add(new TimelineIdentityRestoreDecision(
                 id,
-                active.Contains(id) ? TimelineIdentityRestoreKind.Overwrite : TimelineIdentityRestoreKind.Add));
+                active.Contains(id) ? TimelineIdentityRestoreKind.Modify : TimelineIdentityRestoreKind.Add));
         }
 
         var orphans = new List<string>();

@@ -210,8 +210,8 @@ public static class TimelineManualCommitPlanner
             throw new ArgumentException("Manual Timeline commit message is required.", nameof(request));
         }
 
-        // Manual commits are always captured as ManualChange at the Commit tier, with every
-        // Grasshopper field left null.
+        // Manual commits are always captured as ManualChange at the Commit tier, with no turn,
+        // step or conversation.
         return new TimelineManualCommitPlan(
             new TimelineCaptureRequest(
                 TimelineCaptureReason.ManualChange,
@@ -219,10 +219,9 @@ public static class TimelineManualCommitPlanner
                 expectedHeadUuid,
                 request.Message,
                 request.Description,
-                GrasshopperMode: null,
-                GrasshopperState: null,
-                GrasshopperStateDetails: null,
-                GrasshopperElapsedMs: null),
+                TurnId: null,
+                StepId: null,
+                ConversationId: null),
             TimelineTier.Commit);
     }
 }

@@ -114,7 +114,7 @@ public static class TimelineWebSerializer
     {
         ArgumentNullException.ThrowIfNull(contract);
 
-        var scopeText = contract.Scope == TimelineRestoreScope.ItemByItem
+        var scopeText = contract.Scope == TimelineRestoreScope.PerObject
             ? "item by item"
             : "within the recorded scope";
 
