@@ -69,8 +69,11 @@ public class RhinoSettings : IAlmetecSettings
         // Migrate legacy-encrypted tokens on macOS/Linux and persist them if anything changed.
         if (!OperatingSystem.IsWindows() && settings.MigratePosixTokens(TokenProtector))
             settings.Save();
-        // ApiBaseUrl is always the production API; the persisted value is ignored on load.
-        settings.ApiBaseUrl = ProductionApiUrl;
+        // ApiBaseUrl is the production API unless ALMETEC_API_URL points elsewhere (the backend
+        // stand-in on this machine); the persisted value is ignored on load.
+        settings.ApiBaseUrl = Environment.GetEnvironmentVariable("ALMETEC_API_URL") is { Length: > 0 } url
+            ? url.TrimEnd('/')
+            : ProductionApiUrl;
 
         return settings;
     }
