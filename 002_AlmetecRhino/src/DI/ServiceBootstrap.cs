@@ -107,7 +107,7 @@ public static class ServiceBootstrap
             sp.GetRequiredService<Almetec.Core.Services.Execution.ExecutionGate>(),
             timelineHook: Almetec.Core.Services.Timeline.TimelineFeaturePolicy.AutomaticTurnRecordingEnabled ? sp.GetRequiredService<ITurnTimelineHook>() : null,
             timelineService: sp.GetRequiredService<ITimelineService>(),
-            graphTools: sp.GetRequiredService<GrasshopperToolDispatcher>()));
+            grasshopper: sp.GetRequiredService<GrasshopperToolDispatcher>()));
 
         services.AddSingleton<IDocumentContextProvider, RhinoDocumentContextProvider>();
 
@@ -128,9 +128,9 @@ public static class ServiceBootstrap
             sp.GetRequiredService<IAlmetecClient>(),
             Platform.Rhino,
             PlatformVersion.Rhino8,
-            analyzer: sp.GetRequiredService<IObjectAnalyzer>(),
+            objectAnalyzer: sp.GetRequiredService<IObjectAnalyzer>(),
             selectionSerializer: sp.GetRequiredService<ISelectionSerializer>(),
-            turnHook: Almetec.Core.Services.Timeline.TimelineFeaturePolicy.AutomaticTurnRecordingEnabled ? sp.GetRequiredService<ITurnTimelineHook>() : null));
+            timelineHook: Almetec.Core.Services.Timeline.TimelineFeaturePolicy.AutomaticTurnRecordingEnabled ? sp.GetRequiredService<ITurnTimelineHook>() : null));
 
         // Registered as a ready-made instance, so the container creates it eagerly at registration
         // time rather than on first use.
@@ -275,8 +275,8 @@ public static class ServiceBootstrap
             _localServer = Core.Services.Execution.LocalCodeExecutionServer.StartOnAvailablePort(
                 port,
                 executor,
-                execLog: msg => global::Rhino.RhinoApp.WriteLine(msg),
-                clearScene: () =>
+                log: msg => global::Rhino.RhinoApp.WriteLine(msg),
+                clearHandler: () =>
                 {
                     var tcs = new System.Threading.Tasks.TaskCompletionSource();
                     // Document objects must be changed on the UI thread; the completion source
@@ -302,10 +302,10 @@ public static class ServiceBootstrap
                     });
                     return tcs.Task;
                 },
-                executionGate: executionGate,
-                draftCreate: draftCreate,
+                gate: executionGate,
+                saveCommandHandler: draftCreate,
                 10,
-                graphTools: graphTools);
+                grasshopper: graphTools);
 
             // Start can return null; then no instance is registered and external discovery has
             // nothing to find.

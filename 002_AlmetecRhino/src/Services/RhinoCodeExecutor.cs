@@ -20,7 +20,7 @@ public class RhinoCodeExecutor : Almetec.Core.Services.Execution.ICodeExecutor
             return CodeExecutionResult.NoCode();
 
         if (!IsReady)
-            return CodeExecutionResult.Failed("No active Rhino document", ExecutionErrorType.CliExecutionError);
+            return CodeExecutionResult.Failed("No active Rhino document", ExecutionErrorType.Runtime);
 
         // Only code that is not flagged as trusted goes through the namespace and security check
         // before compilation.
@@ -28,7 +28,7 @@ public class RhinoCodeExecutor : Almetec.Core.Services.Execution.ICodeExecutor
         {
             var validation = new CodeSecurityValidator(PlatformNamespaces.GetRhinoNamespaces()).Validate(request.Usings, request.Code);
             if (!validation.IsAllowed)
-                return CodeExecutionResult.Failed(validation.Reason!, ExecutionErrorType.ValidationError);
+                return CodeExecutionResult.Failed(validation.Reason!, ExecutionErrorType.Security);
         }
 
         var (dllBytes, errors) = RhinoCodeCompiler.Compile(request.Code, request.Usings);
@@ -42,7 +42,7 @@ public class RhinoCodeExecutor : Almetec.Core.Services.Execution.ICodeExecutor
         {
             return CodeExecutionResult.Failed(
                 "A timed-out execute_code call is still finishing. Wait for its correction report before retrying.",
-                ExecutionErrorType.CliExecutionError);
+                ExecutionErrorType.Runtime);
         }
 
         // If a finished timed-out run had the same code hash, its report is returned instead of

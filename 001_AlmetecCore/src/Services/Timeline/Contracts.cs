@@ -21,9 +21,9 @@ public sealed record TimelineCaptureRequest(
 	string? ExpectedHeadUuid,
 	string Message,
 	string Description,
-	string TurnId,
-	string StepId,
-	string ConversationId,
+	string? TurnId = null,
+	string? StepId = null,
+	string? ConversationId = null,
 	string? DocumentKey = null);
 
 /// <summary>

@@ -142,7 +142,7 @@ internal static class BlockAnalyzer
             lines.Add($"{indent}  Contents ({geoObjects.Count} objects):");
             foreach (var obj in geoObjects)
             {
-                var objAnalysis = TypeAnalyzerRegistry.Analyze(obj.Geometry!);
+                var objAnalysis = TypeAnalyzerRegistry.Analyze(obj.Geometry!, detailed: false);
                 lines.Add(string.Join("\n",
                     objAnalysis.Split('\n').Select(l => indent + "    " + l)));
             }

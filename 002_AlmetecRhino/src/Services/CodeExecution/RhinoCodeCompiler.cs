@@ -53,7 +53,7 @@ namespace Almetec.Rhino.Services.CodeExecution
                 references,
                 new CSharpCompilationOptions(
                     OutputKind.DynamicallyLinkedLibrary,
-                    overflowChecks: true,
+                    checkOverflow: true,
                     optimizationLevel: OptimizationLevel.Debug));
 
             using var ms = new MemoryStream();

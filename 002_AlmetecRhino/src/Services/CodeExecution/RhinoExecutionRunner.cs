@@ -292,7 +292,7 @@ public static class RhinoExecutionRunner
                 $"Object creation limit exceeded: created {addedDuringExecution.Count} objects " +
                 $"(limit: {maxCreatedObjectsPerExecution}). " +
                 "All created objects have been rolled back. Split into multiple steps instead.",
-                ExecutionErrorType.RuntimeException,
+                ExecutionErrorType.Runtime,
                 consoleOutputOrNull);
         }
 
@@ -303,7 +303,7 @@ public static class RhinoExecutionRunner
 
             return CodeExecutionResult.Failed(
                 executionError ?? "Unknown error",
-                ExecutionErrorType.RuntimeException,
+                ExecutionErrorType.Runtime,
                 consoleOutputOrNull);
         }
 

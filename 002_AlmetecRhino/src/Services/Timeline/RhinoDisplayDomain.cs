@@ -89,7 +89,7 @@ internal sealed class RhinoDisplayDomain : ITimelineDomain
             description.EnglishName,
             ini ?? string.Empty,
             description.InMenu,
-            ini is null ? TimelineRestoreFidelity.Partial : TimelineRestoreFidelity.High,
+            ini is null ? TimelineRestoreFidelity.Partial : TimelineRestoreFidelity.Full,
             limitation);
     }
 

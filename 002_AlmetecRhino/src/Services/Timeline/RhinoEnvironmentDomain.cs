@@ -107,7 +107,7 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
         return new RhinoEnvironmentBlueprintPayload(
             1,
             RequireEnvironmentIdentity(renderEnvironment),
-            RhinoEnvironmentKind.RenderEnvironment,
+            RhinoEnvironmentKind.Environment,
             renderEnvironment.Name,
             new RhinoEnvironmentDefinition(definition, null),
             GetFidelity(limitations),
@@ -227,7 +227,7 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
     {
         switch (payload.Kind)
         {
-            case RhinoEnvironmentKind.RenderEnvironment:
+            case RhinoEnvironmentKind.Environment:
                 RestoreEnvironment(payload);
                 break;
             case RhinoEnvironmentKind.RenderSettings:
@@ -432,9 +432,9 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
     {
         return style switch
         {
-            BackgroundStyle.SolidColor => RhinoBackgroundStyle.Color,
+            BackgroundStyle.SolidColor => RhinoBackgroundStyle.SolidColor,
             BackgroundStyle.Gradient => RhinoBackgroundStyle.Gradient,
-            BackgroundStyle.Environment => RhinoBackgroundStyle.EnvironmentBackdrop,
+            BackgroundStyle.Environment => RhinoBackgroundStyle.Environment,
             BackgroundStyle.WallpaperImage => RhinoBackgroundStyle.WallpaperImage,
             _ => throw new InvalidOperationException($"Unsupported Rhino background style: {style}"),
         };
@@ -444,9 +444,9 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
     {
         return style switch
         {
-            RhinoBackgroundStyle.Color => BackgroundStyle.SolidColor,
+            RhinoBackgroundStyle.SolidColor => BackgroundStyle.SolidColor,
             RhinoBackgroundStyle.Gradient => BackgroundStyle.Gradient,
-            RhinoBackgroundStyle.EnvironmentBackdrop => BackgroundStyle.Environment,
+            RhinoBackgroundStyle.Environment => BackgroundStyle.Environment,
             RhinoBackgroundStyle.WallpaperImage => BackgroundStyle.WallpaperImage,
             _ => throw new InvalidOperationException($"Unsupported Rhino background style: {style}"),
         };
@@ -469,7 +469,7 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
     {
         return payload.Kind switch
         {
-            RhinoEnvironmentKind.RenderEnvironment => 0,
+            RhinoEnvironmentKind.Environment => 0,
             RhinoEnvironmentKind.RenderSettings => 1,
             _ => 2,
         };
@@ -518,8 +518,8 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
 
     private static TimelineRestoreFidelity GetFidelity(IReadOnlyList<string> limitations)
     {
-        // Any limitation at all downgrades the payload from Exact to Partial.
-        return limitations.Count == 0 ? TimelineRestoreFidelity.Exact : TimelineRestoreFidelity.Partial;
+        // Any limitation at all downgrades the payload from Full to Partial.
+        return limitations.Count == 0 ? TimelineRestoreFidelity.Full : TimelineRestoreFidelity.Partial;
     }
 
     private static string? CombineLimitations(IReadOnlyList<string> limitations)

@@ -55,8 +55,7 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
                 DomainId,
                 "application/vnd.almetec.timeline.rhino-instance-definition+json;version=1",
                 bytes,
-                payload.Fidelity,
-                Limitation: null));
+                payload.Fidelity));
             manifest.Add(new TimelineManifestEntry(
                 payload.IdentityId,
                 DomainId,
@@ -120,7 +119,7 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
     private RhinoInstanceDefinitionBlueprintPayload CreatePayload(InstanceDefinition definition)
     {
         // The base point limitation is always present, so every captured definition reports
-        // Approximate fidelity.
+        // Partial fidelity.
         var limitations = new List<string>
         {
             BasePointLimitation,
@@ -130,7 +129,7 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
             .Select(obj => CaptureDefinitionObject(definition, obj, limitations))
             .ToArray();
         // A definition with no live objects is still captured so its metadata is kept. It is
-        // marked Approximate because restore cannot create it empty or empty an existing one.
+        // marked Partial because restore cannot create it empty or empty an existing one.
         if (objects.Length == 0)
         {
             limitations.Add(EmptyDefinitionLimitation);
@@ -322,10 +321,10 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
             ? null
             : FindActiveDefinitionByIdentity(parentIdentityId);
         var decision = RhinoInstanceDefinitionRestorePlanner.CreateReferenceRelinkDecision(
-            managedTargetIdentityId: parentIdentityId,
-            legacyTargetDefinitionId: reference.ParentIdefId,
-            resolvedTargetDefinitionId: activeTargetDefinition?.Id,
-            sourceTargetIdentityId: GetDefinitionIdentityById(reference.ParentIdefId));
+            parentIdentityId: parentIdentityId,
+            capturedDefinitionId: reference.ParentIdefId,
+            identityMatchDefinitionId: activeTargetDefinition?.Id,
+            capturedDefinitionIdentityId: GetDefinitionIdentityById(reference.ParentIdefId));
 
         if (decision.Kind == RhinoInstanceDefinitionReferenceRelinkKind.Relink
             && decision.TargetDefinitionId is Guid targetDefinitionId)
@@ -335,7 +334,7 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
             return new InstanceReferenceGeometry(targetDefinitionId, reference.Xform);
         }
 
-        if (decision.Kind == RhinoInstanceDefinitionReferenceRelinkKind.PreserveUnresolved)
+        if (decision.Kind == RhinoInstanceDefinitionReferenceRelinkKind.SkipUnresolved)
         {
             RhinoApp.WriteLine(
                 $"[Almetec Timeline] Preserved unresolved nested block reference '{objectPayload.IdentityId}' in definition '{payload.Name}' without relinking.");
@@ -733,10 +732,10 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
 
     /// <summary>
     /// Any limitation at all, including the always-present base point entry, makes the fidelity
-    /// Approximate.
+    /// Partial.
     /// </summary>
     private static TimelineRestoreFidelity GetFidelity(IReadOnlyList<string> limitations) =>
-        limitations.Count == 0 ? TimelineRestoreFidelity.Exact : TimelineRestoreFidelity.Approximate;
+        limitations.Count == 0 ? TimelineRestoreFidelity.Full : TimelineRestoreFidelity.Partial;
 
     private static string? CombineLimitations(IReadOnlyList<string> limitations)
     {

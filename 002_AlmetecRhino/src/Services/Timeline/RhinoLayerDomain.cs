@@ -442,9 +442,9 @@ internal sealed class RhinoLayerDomain(RhinoDoc doc) : ITimelineDomain
 
     private static TimelineRestoreFidelity GetFidelity(IReadOnlyList<string> limitations)
     {
-        // Any limitation at all marks the payload CompatibilityDegraded. That relaxes parent and
+        // Any limitation at all marks the payload Partial. That relaxes parent and
         // material lookups on restore.
-        return limitations.Count == 0 ? TimelineRestoreFidelity.Full : TimelineRestoreFidelity.CompatibilityDegraded;
+        return limitations.Count == 0 ? TimelineRestoreFidelity.Full : TimelineRestoreFidelity.Partial;
     }
 
     private static string? CombineLimitations(IReadOnlyList<string> limitations)

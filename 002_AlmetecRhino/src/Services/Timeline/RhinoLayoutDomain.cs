@@ -133,7 +133,7 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 			pageView.PageWidth,
 			pageView.PageHeight,
 			details.Select(CaptureDetail).ToArray(),
-			TimelineRestoreFidelity.RecreatedGraph,
+			TimelineRestoreFidelity.Partial,
 			LayoutRecreateLimitation);
 	}
 

@@ -141,7 +141,7 @@ internal sealed class RhinoNamedViewDomain : ITimelineDomain
             viewport.Camera35mmLensLength,
             ToPoint(viewport.CameraLocation),
             ToPoint(viewport.TargetPoint),
-            TimelineRestoreFidelity.Approximate,
+            TimelineRestoreFidelity.Partial,
             NamedViewExtraStateLimitation);
     }
 

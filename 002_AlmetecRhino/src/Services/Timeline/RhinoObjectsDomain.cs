@@ -51,8 +51,8 @@ internal sealed class RhinoObjectsDomain : ITimelineDomain
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        // Each blueprint carries the reader's payload bytes unchanged and is marked Exact, unlike
-        // named views, which are Approximate.
+        // Each blueprint carries the reader's payload bytes unchanged and is marked Full, unlike
+        // named views, which are Partial.
         CapturedObjectStates = RhinoTimelineObjectStateReader.CaptureCurrentObjects(_doc);
         var blueprints = new List<TimelineBlueprint>(CapturedObjectStates.Count);
         var manifestEntries = new List<TimelineManifestEntry>(CapturedObjectStates.Count);
@@ -64,11 +64,11 @@ internal sealed class RhinoObjectsDomain : ITimelineDomain
                 DomainId,
                 "application/vnd.almetec.timeline.rhino-object+json;version=1",
                 objectState.Payload,
-                TimelineRestoreFidelity.Exact));
+                TimelineRestoreFidelity.Full));
             manifestEntries.Add(new TimelineManifestEntry(
                 objectState.IdentityId,
                 DomainId,
-                TimelineRestoreFidelity.Exact));
+                TimelineRestoreFidelity.Full));
         }
 
         return new TimelineDomainCapture(DomainId, blueprints, manifestEntries);

@@ -117,7 +117,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
             RhinoTimelineResourceKind.RenderContent,
             renderMaterial.Name,
             new RhinoResourceTableDefinition(definition, null, null, null, null),
-            TimelineRestoreFidelity.Limited,
+            TimelineRestoreFidelity.Partial,
             RenderContentIdentityLimitation + " " + ExistingRenderContentReplaceLimitation);
     }
 
@@ -749,6 +749,13 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
         return item.ToJSON(CreateSerializationOptions());
     }
 
+    private static T ReadNative<T>(string nativeJson, string identityId, string label)
+        where T : CommonObject
+    {
+        return CommonObject.FromJSON(nativeJson) as T
+            ?? throw new InvalidOperationException($"Rhino {label} payload could not be read: {identityId}");
+    }
+
     private static SerializationOptions CreateSerializationOptions()
     {
         // User data is written so the identity stamped on a component survives inside its native
@@ -832,7 +839,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
     {
         return limitations.Count == 0
             ? TimelineRestoreFidelity.Full
-            : TimelineRestoreFidelity.Limited;
+            : TimelineRestoreFidelity.Partial;
     }
 
     /// <summary>

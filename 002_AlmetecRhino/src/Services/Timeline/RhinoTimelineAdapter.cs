@@ -35,10 +35,10 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
     private int _suspendAddDuplicateGuard;
     private bool _disposed;
 
-    public TimelineAdapterFidelity Fidelity => TimelineAdapterFidelity.LibraryBlueprint;
+    public TimelineAdapterFidelity Fidelity => TimelineAdapterFidelity.FullObjectReplay;
 
     public TimelineAdapterRestoreContract RestoreContract { get; } = new TimelineAdapterRestoreContract(
-        TimelineRestoreFidelity.FullContainer,
+        TimelineRestoreFidelity.Full,
         TimelineRestoreScope.FullDocument,
         "Rhino Timeline restore replays captured document state, block InstanceDefinitions, and object payloads with " +
         "almetec_timeline_id identity preservation. Block definitions restore before block instances so instance " +
@@ -181,14 +181,14 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
             // returned and the store is not touched.
             if (string.IsNullOrWhiteSpace(repositoryUuid))
             {
-                var identity = new TimelineDocumentIdentity(Platform.Web, string.Empty, documentName);
+                var identity = new TimelineDocumentIdentity(Platform.Rhino, string.Empty, documentName);
                 return new TimelineProjectClearResult(
                     identity,
                     new TimelineRepositoryClearReport(0, 0, 0, 0, 0),
                     TimelineFileStoreMaintenance.CreateClearedStatus(identity));
             }
 
-            var docIdentity = new TimelineDocumentIdentity(Platform.Web, repositoryUuid, documentName);
+            var docIdentity = new TimelineDocumentIdentity(Platform.Rhino, repositoryUuid, documentName);
             // The caller's repository UUID must match the document's before anything is deleted.
             TimelineMaintenancePolicy.EnsureClearTargetAllowed(request.RepositoryUuid, docIdentity);
 
@@ -224,7 +224,7 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
                 throw new InvalidOperationException("This Rhino document has no Timeline repository to export.");
 
             TimelineStore.ExportRepository(repositoryUuid, request.BundlePath);
-            var identity = new TimelineDocumentIdentity(Platform.Web, repositoryUuid, documentName);
+            var identity = new TimelineDocumentIdentity(Platform.Rhino, repositoryUuid, documentName);
             return new TimelineExportResult(identity, request.BundlePath);
         }, ct);
     }
@@ -268,7 +268,7 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
                     }
 
                     var identity = new TimelineDocumentIdentity(
-                        Platform.Web,
+                        Platform.Rhino,
                         importStampPlan.NewRepositoryUuid,
                         documentName);
                     return new TimelineImportResult(identity, request.BundlePath, importStampPlan.PreviousRepositoryUuid);
@@ -630,13 +630,11 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
 
     private static TimelineRestoreFidelity GetAggregateFidelity(IReadOnlyList<TimelineBlueprint> blueprints)
     {
-        // The aggregate is the lowest fidelity present: one LibraryBlueprint entry makes the whole
-        // restore LibraryBlueprint, and an empty commit reports FullContainer.
-        if (blueprints.Any(blueprint => blueprint.Fidelity == TimelineRestoreFidelity.LibraryBlueprint))
-            return TimelineRestoreFidelity.LibraryBlueprint;
-        if (blueprints.Any(blueprint => blueprint.Fidelity == TimelineRestoreFidelity.DocumentBlueprint))
-            return TimelineRestoreFidelity.DocumentBlueprint;
-        return TimelineRestoreFidelity.FullContainer;
+        // The aggregate is the lowest fidelity present: one Partial entry makes the whole restore
+        // Partial, and an empty commit reports Full.
+        if (blueprints.Any(blueprint => blueprint.Fidelity == TimelineRestoreFidelity.Partial))
+            return TimelineRestoreFidelity.Partial;
+        return TimelineRestoreFidelity.Full;
     }
 
     private static TimelineCaptureRequest CreateBeforeRestoreCaptureRequest(RhinoDoc doc, string restoreCommitUuid)
@@ -738,7 +736,7 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
                 "rhino.objects",
                 record.Format,
                 record.Payload,
-                TimelineRestoreFidelity.FullContainer);
+                TimelineRestoreFidelity.Full);
 
         if (string.Equals(record.Format, LayerFormat, StringComparison.Ordinal))
         {

@@ -22,8 +22,8 @@ internal static class RhinoTimelineObjectRestorer
 
             var existingObjects = EnumerateManagedDocumentObjects(doc);
             var plan = TimelineIdentityReconcilePlanner.CreatePlan(
-                existingIds: existingObjects.Select(item => item.IdentityId).ToArray(),
-                desiredIds: objectStates.Select(state => state.IdentityId).ToArray());
+                activeIdentityIds: existingObjects.Select(item => item.IdentityId).ToArray(),
+                restoreIdentityIds: objectStates.Select(state => state.IdentityId).ToArray());
             // ToDictionary throws on a duplicate identity. Two live document objects carrying the
             // same identity id make the whole restore fail before anything is changed.
             var existingById = existingObjects.ToDictionary(
@@ -92,8 +92,8 @@ internal static class RhinoTimelineObjectRestorer
 
         return state.Route switch
         {
-            TimelineRestoreObjectRoute.Geometry => doc.Objects.Add(geometry, attributes),
-            TimelineRestoreObjectRoute.ClippingPlane => AddRestorableClippingPlaneSurface(doc, state, attributes),
+            TimelineRestoreObjectRoute.AddObject => doc.Objects.Add(geometry, attributes),
+            TimelineRestoreObjectRoute.AddClippingPlaneSurface => AddRestorableClippingPlaneSurface(doc, state, attributes),
             _ => throw new InvalidOperationException($"Unsupported Rhino Timeline restore route: {state.Route}"),
         };
     }
@@ -167,7 +167,7 @@ internal static class RhinoTimelineObjectRestorer
             return new InstanceReferenceGeometry(targetDefinitionId, instanceReference.Xform);
         }
 
-        if (relinkDecision.Kind == RhinoInstanceDefinitionReferenceRelinkKind.Unresolved)
+        if (relinkDecision.Kind == RhinoInstanceDefinitionReferenceRelinkKind.SkipUnresolved)
             RhinoApp.WriteLine($"[Almetec Timeline] Preserved unresolved block instance reference for object {state.IdentityId} without relinking.");
 
         return state.Geometry;
@@ -185,12 +185,12 @@ internal static class RhinoTimelineObjectRestorer
         // layer; for example, -1 becomes 0.
         var fallbackLayerIndex = Math.Max(doc.Layers.CurrentLayerIndex, 0);
         var plan = TimelineAttributeRemapPlanner.CreatePlan(
-            source: state.SemanticAttributes,
+            semanticAttributes: state.SemanticAttributes,
             fallbackLayerIndex: fallbackLayerIndex,
-            layers: CreateLayerIndexCatalog(doc),
-            materials: CreateMaterialIndexCatalog(doc),
-            linetypes: CreateLinetypeIndexCatalog(doc),
-            groups: CreateGroupIndexCatalog(doc));
+            layerFullPaths: CreateLayerIndexCatalog(doc),
+            materialNames: CreateMaterialIndexCatalog(doc),
+            linetypeNames: CreateLinetypeIndexCatalog(doc),
+            groupReferences: CreateGroupIndexCatalog(doc));
 
         attributes.LayerIndex = plan.Layer.Index;
         attributes.MaterialIndex = plan.Material.Index;
@@ -302,7 +302,7 @@ internal static class RhinoTimelineObjectRestorer
 
         foreach (var group in plan.Groups)
         {
-            if (group.Status == TimelineAttributeRemapStatus.Missing)
+            if (group.Status == TimelineAttributeRemapStatus.MissingSemanticReference)
                 missing.Add($"group '{group.SemanticReference}'");
         }
 
@@ -315,7 +315,7 @@ internal static class RhinoTimelineObjectRestorer
         string label,
         TimelineAttributeIndexRemapDecision decision)
     {
-        if (decision.Status == TimelineAttributeRemapStatus.Missing)
+        if (decision.Status == TimelineAttributeRemapStatus.MissingSemanticReference)
             missing.Add($"{label} '{decision.SemanticReference}'");
     }
 

@@ -1,3 +1,4 @@
+using Rhino.Runtime;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.FileIO;
@@ -131,7 +132,7 @@ internal static class RhinoTimelineObjectStateReader
         // an error, so the result can be shorter than the blueprint list.
         TimelineRestoreObjectRoute route = TimelineRestoreObjectRoutePolicy.SelectRhinoObjectRoute(
             GetGeometryKind(geometry));
-        if (route == TimelineRestoreObjectRoute.Skipped)
+        if (route == TimelineRestoreObjectRoute.SkipUnsupported)
         {
             return null;
         }
@@ -214,9 +215,9 @@ internal static class RhinoTimelineObjectStateReader
 
     private static TimelineRestoreRhinoGeometryKind GetGeometryKind(GeometryBase geometry) => geometry switch
     {
-        ClippingPlaneSurface => TimelineRestoreRhinoGeometryKind.ClippingPlane,
+        ClippingPlaneSurface => TimelineRestoreRhinoGeometryKind.ClippingPlaneSurface,
         DetailView => TimelineRestoreRhinoGeometryKind.DetailView,
-        _ => TimelineRestoreRhinoGeometryKind.Normal
+        _ => TimelineRestoreRhinoGeometryKind.Standard
     };
 
     /// <summary>
@@ -246,7 +247,7 @@ internal static class RhinoTimelineObjectStateReader
         IReadOnlyList<string> groupNames)
     {
         return new TimelineAttributeState(
-            Layer: RhinoTimelineHelpers.NormalizeOptional(layerFullPath),
+            LayerFullPath: RhinoTimelineHelpers.NormalizeOptional(layerFullPath),
             Name: RhinoTimelineHelpers.NormalizeOptional(attributes.Name),
             Url: RhinoTimelineHelpers.NormalizeOptional(attributes.Url),
             Visible: attributes.Visible,
@@ -254,9 +255,9 @@ internal static class RhinoTimelineObjectStateReader
             ReceivesShadows: attributes.ReceivesShadows,
             Mode: attributes.Mode.ToString(),
             ColorSource: attributes.ColorSource.ToString(),
-            Color: attributes.ObjectColor.ToArgb(),
+            ObjectColorArgb: attributes.ObjectColor.ToArgb(),
             PlotColorSource: attributes.PlotColorSource.ToString(),
-            PlotColor: attributes.PlotColor.ToArgb(),
+            PlotColorArgb: attributes.PlotColor.ToArgb(),
             PlotWeightSource: attributes.PlotWeightSource.ToString(),
             PlotWeight: attributes.PlotWeight,
             LinetypeSource: attributes.LinetypeSource.ToString(),
@@ -268,7 +269,7 @@ internal static class RhinoTimelineObjectStateReader
             WireDensity: attributes.WireDensity,
             ObjectDecoration: attributes.ObjectDecoration.ToString(),
             Space: attributes.Space.ToString(),
-            Groups: groupNames,
+            GroupNames: groupNames,
             UserStrings: GetSemanticUserStrings(attributes));
     }
 

@@ -49,16 +49,14 @@ internal static class RhinoTimelineHelpers
     }
 
     /// <summary>
-    /// Unlisted reasons default to Milestone.
+    /// Unlisted reasons default to Commit.
     /// </summary>
     public static TimelineTier ToTimelineTier(TimelineCaptureReason reason) =>
         reason switch
         {
-            TimelineCaptureReason.Periodic => TimelineTier.Dense,
-            TimelineCaptureReason.JobStart => TimelineTier.Dense,
-            TimelineCaptureReason.GenerateClicked => TimelineTier.Milestone,
-            TimelineCaptureReason.GenerateSucceeded => TimelineTier.Milestone,
-            _ => TimelineTier.Milestone,
+            TimelineCaptureReason.StepCheckpoint => TimelineTier.Checkpoint,
+            TimelineCaptureReason.BeforeRestore => TimelineTier.Checkpoint,
+            _ => TimelineTier.Commit,
         };
 
     /// <summary>

@@ -109,10 +109,10 @@ public sealed class RhinoTurnTimelineHook : ITurnTimelineHook, IDisposable
     {
         _adapter = adapter ?? throw new ArgumentNullException(nameof(adapter));
 
-        Rhino.RhinoDoc.AddRhinoObject += OnObjectMutated;
-        Rhino.RhinoDoc.DeleteRhinoObject += OnObjectMutated;
-        Rhino.RhinoDoc.ReplaceRhinoObject += OnObjectReplaced;
-        Rhino.RhinoDoc.ModifyObjectAttributes += OnObjectAttributesModified;
+        global::Rhino.RhinoDoc.AddRhinoObject += OnObjectMutated;
+        global::Rhino.RhinoDoc.DeleteRhinoObject += OnObjectMutated;
+        global::Rhino.RhinoDoc.ReplaceRhinoObject += OnObjectReplaced;
+        global::Rhino.RhinoDoc.ModifyObjectAttributes += OnObjectAttributesModified;
     }
 
     public async Task BeginTurnAsync(TurnTimelineContext context, CancellationToken ct)
@@ -147,7 +147,7 @@ public sealed class RhinoTurnTimelineHook : ITurnTimelineHook, IDisposable
         ArgumentNullException.ThrowIfNull(step);
 
         var request = CreateCaptureRequest(
-            TimelineCaptureReason.TurnStep,
+            TimelineCaptureReason.StepCheckpoint,
             step.TurnId,
             step.ConversationId,
             message: $"Step {step.StepIndex}",
@@ -255,7 +255,7 @@ public sealed class RhinoTurnTimelineHook : ITurnTimelineHook, IDisposable
         {
             // Cleanup failure is only logged; the turn still ends and the orphaned checkpoints
             // remain in the store.
-            Rhino.RhinoApp.WriteLine("[Almetec Timeline] Abandoned checkpoint cleanup failed: " + ex.Message);
+            global::Rhino.RhinoApp.WriteLine("[Almetec Timeline] Abandoned checkpoint cleanup failed: " + ex.Message);
         }
 
         return Task.CompletedTask;
@@ -322,14 +322,13 @@ public sealed class RhinoTurnTimelineHook : ITurnTimelineHook, IDisposable
         // An empty conversation id is sent as null instead of the all-zero Guid text.
         return new TimelineCaptureRequest(
             Reason: reason,
-            SelectionGuids: string.Empty,
-            CallerDefId: null,
+            BranchUuid: null,
+            ExpectedHeadUuid: null,
             Message: message,
             Description: description,
             TurnId: turnId.ToString("D"),
             StepId: stepId,
-            ConversationId: conversationId == Guid.Empty ? null : conversationId.ToString("D"),
-            WorkUnitId: null);
+            ConversationId: conversationId == Guid.Empty ? null : conversationId.ToString("D"));
     }
 
     private void EndTurnTracking(Guid turnId)
@@ -366,10 +365,10 @@ public sealed class RhinoTurnTimelineHook : ITurnTimelineHook, IDisposable
 
         _disposed = true;
 
-        Rhino.RhinoDoc.AddRhinoObject -= OnObjectMutated;
-        Rhino.RhinoDoc.DeleteRhinoObject -= OnObjectMutated;
-        Rhino.RhinoDoc.ReplaceRhinoObject -= OnObjectReplaced;
-        Rhino.RhinoDoc.ModifyObjectAttributes -= OnObjectAttributesModified;
+        global::Rhino.RhinoDoc.AddRhinoObject -= OnObjectMutated;
+        global::Rhino.RhinoDoc.DeleteRhinoObject -= OnObjectMutated;
+        global::Rhino.RhinoDoc.ReplaceRhinoObject -= OnObjectReplaced;
+        global::Rhino.RhinoDoc.ModifyObjectAttributes -= OnObjectAttributesModified;
         // Lifted here too so a disposed hook leaves no live suppression scope in the tracker.
         _turnDirtySuppression?.Dispose();
         _turnDirtySuppression = null;

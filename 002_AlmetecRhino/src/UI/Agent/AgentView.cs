@@ -4,7 +4,6 @@ using Eto.Forms;
 using Rhino;
 using Almetec.Core.Models;
 using Almetec.Core.Services.Timeline;
-using Almetec.Core.Utilities;
 using Almetec.Core.ViewModels;
 using Almetec.Rhino.UI.Attachments;
 using Almetec.Rhino.UI.Chat;

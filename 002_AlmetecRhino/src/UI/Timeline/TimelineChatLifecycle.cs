@@ -25,7 +25,7 @@ public static class TimelineChatCommitResolver
     {
         foreach (TimelineLogEntry entry in entries)
         {
-            if (entry.Tier != Core.Timeline.TimelineTier.Turn)
+            if (entry.Tier != Core.Timeline.TimelineTier.Commit)
             {
                 continue;
             }

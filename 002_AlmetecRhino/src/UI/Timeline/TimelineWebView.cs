@@ -212,7 +212,7 @@ public sealed class TimelineWebView : Panel
         {
             // Requests a preview backup so the current state is recorded before restoring, as the
             // prompt promises.
-            await _timelineService.RestoreAsync(new TimelineRestoreRequest(state.CommitUuid, CreatePreviewBackup: true), CancellationToken.None).ConfigureAwait(true);
+            await _timelineService.RestoreAsync(new TimelineRestoreRequest(state.CommitUuid, CaptureCurrentStateFirst: true), CancellationToken.None).ConfigureAwait(true);
             await RefreshAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
@@ -229,7 +229,7 @@ public sealed class TimelineWebView : Panel
         {
             // Command-only clear belongs in Agent UI, not Timeline maintenance.
             string noticeDuringTurn = await _presenter
-                .ClearProjectAsync(repositoryUuid, commandOnly: true, CancellationToken.None)
+                .ClearProjectAsync(repositoryUuid, turnActive: true, CancellationToken.None)
                 .ConfigureAwait(true);
             RenderTimeline(noticeDuringTurn);
             return;
@@ -257,7 +257,7 @@ public sealed class TimelineWebView : Panel
         try
         {
             string notice = await _presenter
-                .ClearProjectAsync(repositoryUuid, commandOnly: false, CancellationToken.None)
+                .ClearProjectAsync(repositoryUuid, turnActive: false, CancellationToken.None)
                 .ConfigureAwait(true);
             RenderTimeline(notice);
         }
@@ -297,7 +297,7 @@ public sealed class TimelineWebView : Panel
         // Try headless export first; show native dialog only when destination is required.
         string preflightNotice = await _presenter.ExportAsync(
             bundlePath: null,
-            hasActiveTurn: _agenticService.HasActiveTurn,
+            turnActive: _agenticService.HasActiveTurn,
             CancellationToken.None).ConfigureAwait(true);
 
         if (preflightNotice != null)
@@ -335,7 +335,7 @@ public sealed class TimelineWebView : Panel
         // Check first without a bundle path; ask for a file only when none blocks the import.
         string preflightNotice = await _presenter.ImportAsync(
             bundlePath: null,
-            hasActiveTurn: _agenticService.HasActiveTurn,
+            turnActive: _agenticService.HasActiveTurn,
             CancellationToken.None).ConfigureAwait(true);
 
         if (preflightNotice != null)
