@@ -9,7 +9,7 @@ public enum WebViewCallbackAction
     Feedback,
     Prompt,
     OpenUrl,
-    Restore,
-    AskUser,
-    CancelTask
+    TimelineRestore,
+    AskUserSelection,
+    BackgroundTaskCancel
 }

@@ -9,16 +9,16 @@ public enum TimelineWebAction
     Compare,
     Restore,
     Refresh,
-    Clear,
-    Export,
-    Import,
+    ClearProject,
+    ExportBundle,
+    ImportBundle,
     /// <summary>
     /// Deletes the old shared store kept from before storage was kept per document.
     /// </summary>
-    DeleteLegacyGlobalStore,
+    DeleteLegacyStore,
     CreateBranch,
     Checkout,
-    CreateManualCommit,
+    Commit,
 }
 
 /// <summary>
