@@ -268,6 +268,8 @@ namespace Rhino.UI
             PanelClosed?.Invoke(t);
         }
         public static bool IsPanelVisible(Guid panelId) { lock (Registered) return Open.Contains(panelId); }
+        // Host side: the id of a registered panel by its caption, as the host's panel menu finds it.
+        public static Guid FindPanelId(string caption) { lock (Registered) return Registered.FirstOrDefault(p => string.Equals(p.Value.caption, caption, StringComparison.OrdinalIgnoreCase)).Key; }
         public static Guid[] GetOpenPanelIds() { lock (Registered) return Open.ToArray(); }
     }
 

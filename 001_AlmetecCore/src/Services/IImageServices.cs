@@ -10,8 +10,8 @@ public interface IImageServices
     /// <summary>Capture the Grasshopper canvas.</summary>
     ImageAttachment? CaptureGrasshopperCanvas();
 
-    /// <summary>Load an image file from disk, returning the image and its display name.</summary>
-    (ImageAttachment Image, string DisplayName) LoadFile(string filePath);
+    /// <summary>Load an image or PDF file from disk, returning the attachment or an error message.</summary>
+    (ImageAttachment? attachment, string? error) LoadFile(string filePath);
 
     /// <summary>Return true if the file is one of the supported image formats.</summary>
     bool IsSupportedFile(string filePath);

@@ -59,7 +59,7 @@ public class RhinoImageServices : IImageServices
     /// <inheritdoc/>
     public ImageAttachment? CaptureGrasshopperCanvas()
     {
-        var ghCanvas = Grasshopper.Instances.ActiveCanvas;
+        var ghCanvas = global::Grasshopper.Instances.ActiveCanvas;
         var ghDocument = ghCanvas?.Document;
 
         if (ghCanvas == null || ghDocument == null)

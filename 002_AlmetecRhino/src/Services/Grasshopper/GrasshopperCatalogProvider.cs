@@ -14,13 +14,13 @@ internal static class GrasshopperCatalogProvider
         GrasshopperCatalogDumper dumper,
         GrasshopperCatalogCacheStore cacheStore,
         CancellationToken ct)
-        => GetOrBuildAsync(dumper, cacheStore, GrasshopperCatalogRequestOrigin.Prebuild, ct);
+        => GetOrBuildAsync(dumper, cacheStore, GrasshopperCatalogRequestOrigin.BackgroundPrebuild, ct);
 
     internal static Task<CachedGrasshopperCatalog> GetOrBuildOnDemandAsync(
         GrasshopperCatalogDumper dumper,
         GrasshopperCatalogCacheStore cacheStore,
         CancellationToken ct)
-        => GetOrBuildAsync(dumper, cacheStore, GrasshopperCatalogRequestOrigin.OnDemand, ct);
+        => GetOrBuildAsync(dumper, cacheStore, GrasshopperCatalogRequestOrigin.OnDemandRequest, ct);
 
     private static async Task<CachedGrasshopperCatalog> GetOrBuildAsync(
         GrasshopperCatalogDumper dumper,

@@ -116,11 +116,11 @@ public sealed class RhinoCanvasReader : ICanvasReader
 
     private static GraphNodeKind InferKind(IGH_DocumentObject obj) => obj switch
     {
-        GH_NumberSlider => GraphNodeKind.SliderNumber,
+        GH_NumberSlider => GraphNodeKind.Slider,
         GH_Panel => GraphNodeKind.Panel,
-        GH_BooleanToggle => GraphNodeKind.BooleanToggle,
-        Param_Number { PersistentData: { IsEmpty: false } } p when p.SourceCount == 0 => GraphNodeKind.ValueList,
-        _ => GraphNodeKind.Plain
+        GH_BooleanToggle => GraphNodeKind.Toggle,
+        Param_Number { PersistentData: { IsEmpty: false } } p when p.SourceCount == 0 => GraphNodeKind.Persistent,
+        _ => GraphNodeKind.Component
     };
 
     private static NodeLiteral ReadLiteral(IGH_DocumentObject obj) => obj switch

@@ -93,7 +93,7 @@ public sealed class RhinoGrasshopperCanvasActivator : IGrasshopperCanvasActivato
                                 global::Grasshopper.Instances.ActiveDocument is not null;
 
         return GrasshopperCanvasStatus.Create(
-            isLoaded: true,
+            isCoreLoaded: true,
             isEditorVisible: script.IsEditorVisible(),
             hasActiveDocument: hasActiveDocument);
     }

@@ -63,7 +63,7 @@ public sealed class RhinoGrasshopperDocumentService : IGrasshopperDocumentServic
         return GrasshopperDocumentOpResult.Ok(
             "show",
             "Grasshopper editor shown.",
-            isEditorVisible: status.IsEditorVisible);
+            editorVisible: status.IsEditorVisible);
     }
 
     public async Task<GrasshopperDocumentOpResult> HideAsync(CancellationToken ct = default)
@@ -73,7 +73,7 @@ public sealed class RhinoGrasshopperDocumentService : IGrasshopperDocumentServic
         return GrasshopperDocumentOpResult.Ok(
             "hide",
             "Grasshopper editor hidden.",
-            isEditorVisible: status.IsEditorVisible);
+            editorVisible: status.IsEditorVisible);
     }
 
     /// <summary>

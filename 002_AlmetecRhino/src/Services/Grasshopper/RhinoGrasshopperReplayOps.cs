@@ -62,14 +62,14 @@ internal static class RhinoGrasshopperReplayOps
         {
             // A parseable, non-empty guid always wins over the name; an unknown guid fails here
             // rather than falling back to the name.
-            obj = ComponentServer.EmitObject(guid)
+            obj = Instances.ComponentServer.EmitObject(guid)
                 ?? throw new InvalidOperationException($"Node '{node.Id}': no Grasshopper object found for componentGuid '{node.ComponentGuid}'.");
         }
         else if (!string.IsNullOrWhiteSpace(node.Component))
         {
             // Ordering by guid makes the pick deterministic when several non-obsolete types share
             // a name, so the same node emits the same type on every replay.
-            var proxy = ComponentServer.ObjectProxies
+            var proxy = Instances.ComponentServer.ObjectProxies
                 .Where(p => !p.Obsolete && string.Equals(p.Desc?.Name, node.Component, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(p => p.Guid)
                 .FirstOrDefault()
@@ -93,7 +93,7 @@ internal static class RhinoGrasshopperReplayOps
     {
         switch (node.Kind)
         {
-            case GraphNodeKind.NumberSlider:
+            case GraphNodeKind.Slider:
                 ApplySlider(Expect<GH_NumberSlider>(obj, node.Id, node.Kind, node.Component), node.Value, node.Min, node.Max, node.Id, node.Kind);
                 break;
             case GraphNodeKind.Panel:
