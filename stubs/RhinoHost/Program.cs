@@ -2,8 +2,10 @@
 // more: starts an Eto application on Gtk, makes an active document, loads the plug-ins as Rhino
 // would (their PlugIn subclass, load hook and commands), reads typed lines from standard input as
 // Rhino's command line, shows the panels the plug-in opens in windows, and calls the shutdown
-// hooks when input ends. Besides commands and aliases it knows one host line, `Panel <caption>`,
-// which opens a registered panel by its name as Rhino's panel menu does. The plug-in asks for the
+// hooks when input ends. Besides commands and aliases it knows two host lines: `Panel <caption>`
+// opens a registered panel by its name as Rhino's panel menu does, and `Save [file]` writes the
+// document (in the stand-in's file format) to the file it was opened from or to the one named. A
+// file given as the first argument is opened at start. The plug-in asks for the
 // Windows font Consolas; the host names a Linux monospace font so (fontconfig, before Gtk starts).
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -28,7 +30,10 @@ File.WriteAllText(Path.Combine(fontConfig, "fonts.conf"), $$"""
 setenv("FONTCONFIG_FILE", Path.Combine(fontConfig, "fonts.conf"), 1);
 
 var app = new Application(Eto.Platforms.Gtk);
-RhinoDoc.Create(null);
+if (args.FirstOrDefault() is { } file && File.Exists(file))
+    RhinoDoc.Open(file, out _);
+else
+    RhinoDoc.Create(null);
 
 var lines = new BlockingCollection<string>();
 RhinoApp.CommandLineInput = () => lines.TryTake(out var line, Timeout.Infinite) ? line : null;
@@ -95,6 +100,13 @@ void Run(string line)
             RhinoApp.WriteLine($"No panel named {words[1]}");
         else
             Panels.OpenPanel(id);
+        return;
+    }
+    if (words.Length > 0 && words[0] == "Save")
+    {
+        var target = words.Length == 2 ? words[1].Trim() : RhinoDoc.ActiveDoc!.Path ?? args.FirstOrDefault();
+        var saved = target != null && RhinoDoc.ActiveDoc!.Write3dmFile(target, new Rhino.FileIO.FileWriteOptions { UpdateDocumentPath = true });
+        RhinoApp.WriteLine(saved ? $"Saved {target}" : "Save needs a file name: Save <file>");
         return;
     }
     if (words.Length > 0)

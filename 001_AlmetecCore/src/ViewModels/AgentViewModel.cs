@@ -57,6 +57,7 @@ public class AgentViewModel : ViewModelBase
 
         _conversationManager.ActiveConversationChanged += OnActiveConversationChanged;
         _conversationManager.ConversationListChanged += OnConversationListChanged;
+        LoadDisplayMessages(_conversationManager.ActiveState.DisplayMessages.ToList());
     }
 
     protected override ConversationState GetActiveState() => _conversationManager.ActiveState;

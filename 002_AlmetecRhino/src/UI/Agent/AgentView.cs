@@ -44,6 +44,7 @@ public class AgentView : Panel
 
         // Create components
         _chatWebView = new ChatWebView(viewModel, timelineService);
+        _chatWebView.LoadMessages(viewModel.DisplayMessages);
         _chatWebView.FeedbackSubmitted += OnFeedbackSubmitted;
         _chatWebView.PromptClicked += OnPromptClicked;
         _chatWebView.AskUserSubmitted += OnAskUserSubmitted;
