@@ -173,7 +173,8 @@ namespace Grasshopper.Plugin
         public bool IsEditorVisible() => GH_Canvas.EditorVisible;
     }
 
-    // The host loads this like any plug-in (PlugIn.LoadPlugIn); loading makes the canvas with an empty document.
+    // The host loads this like any plug-in (PlugIn.LoadPlugIn); loading makes the component server and the
+    // canvas with an empty document.
     public sealed class GrasshopperPlugIn : PlugIn
     {
         readonly GH_RhinoScriptInterface _script = new();
@@ -181,6 +182,7 @@ namespace Grasshopper.Plugin
 
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
+            _ = Instances.ComponentServer;
             var canvas = Instances.ActiveCanvas ??= new GH_Canvas();
             canvas.Document ??= Instances.DocumentServer.AddNewDocument();
             return LoadReturnCode.Success;

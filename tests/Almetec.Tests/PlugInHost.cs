@@ -36,6 +36,8 @@ public static class PlugInHost
         SetEnv("HOME", home);
         SetEnv("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         SetEnv("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        // The config folder exists in a real home; without it ApplicationData resolves to "".
+        Directory.CreateDirectory(Path.Combine(home, ".config"));
     }
 
     public static void EnsureLoaded()
@@ -50,7 +52,7 @@ public static class PlugInHost
             LocalPort = FreePort();
             SetEnv("ALMETEC_SERVER_PORT", LocalPort.ToString());
             RhinoDoc.Create(null);
-            global::Rhino.PlugIns.PlugIn.LoadPlugIn(new Grasshopper.Plugin.GrasshopperPlugIn(), out _);
+            global::Rhino.PlugIns.PlugIn.LoadPlugIn(new global::Grasshopper.Plugin.GrasshopperPlugIn(), out _);
             global::Rhino.PlugIns.PlugIn.LoadPlugIn(new AlmetecPlugIn(), out _);
             AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
         }
