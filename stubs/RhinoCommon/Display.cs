@@ -16,7 +16,7 @@ namespace Rhino.Display
         Guid _displayModeId = DisplayModeDescription.WireframeId;
         public RhinoViewport() { Id = Guid.NewGuid(); }
         public Guid Id { get; private set; }
-        public string Name { get => Info.Name; set => Info.Name = value; }
+        public string Name { get; set; } = "";
         public Size Size
         {
             get => new(Info.Width, Info.Height);
@@ -36,9 +36,9 @@ namespace Rhino.Display
         }
         public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation)
         {
-            var keep = (Info.Name, Info.Width, Info.Height);
+            var keep = (Info.Width, Info.Height);
             Info = Ser.Clone(projection);
-            (Info.Name, Info.Width, Info.Height) = keep;
+            (Info.Width, Info.Height) = keep;
             return true;
         }
         public void SetCameraLocations(Point3d targetLocation, Point3d cameraLocation)

@@ -33,9 +33,11 @@ public static class PlugInHost
     internal static void UseOwnHome()
     {
         var home = Path.Combine(Path.GetTempPath(), "almetec-tests-" + Environment.ProcessId);
+        if (Directory.Exists(home))
+            Directory.Delete(home, recursive: true);
         SetEnv("HOME", home);
-        SetEnv("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        SetEnv("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        SetEnv("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        SetEnv("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
     }
 
     public static void EnsureLoaded()

@@ -280,7 +280,6 @@ namespace Rhino.DocObjects
     {
         public ViewportInfo() { }
         public ViewportInfo(RhinoViewport viewport) { Ser.Copy(viewport.Info, this); }
-        public string Name { get; set; } = "";
         public Point3d CameraLocation { get; set; } = new(0, 0, 100);
         public Vector3d CameraDirection { get; set; } = new(0, 0, -1);
         public Vector3d CameraUp { get; set; } = Vector3d.YAxis;
