@@ -33,11 +33,11 @@ public static class PlugInHost
     internal static void UseOwnHome()
     {
         var home = Path.Combine(Path.GetTempPath(), "almetec-tests-" + Environment.ProcessId);
+        if (Directory.Exists(home))
+            Directory.Delete(home, recursive: true);
         SetEnv("HOME", home);
-        SetEnv("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        SetEnv("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
-        // The config folder exists in a real home; without it ApplicationData resolves to "".
-        Directory.CreateDirectory(Path.Combine(home, ".config"));
+        SetEnv("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        SetEnv("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
     }
 
     public static void EnsureLoaded()
