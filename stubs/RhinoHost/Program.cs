@@ -21,6 +21,7 @@ File.WriteAllText(Path.Combine(fontConfig, "fonts.conf"), $$"""
     <fontconfig>
       <dir>/usr/share/fonts</dir>
       <cachedir>{{fontConfig}}</cachedir>
+      <include ignore_missing="yes">/etc/fonts/conf.d</include>
       <match target="scan">
         <test name="family"><string>DejaVu Sans Mono</string></test>
         <edit name="family" mode="prepend"><string>Consolas</string></edit>
