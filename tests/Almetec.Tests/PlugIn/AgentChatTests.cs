@@ -34,11 +34,11 @@ public class AgentChatTests
 
     private static async Task Send(AgentViewModel vm, string text, bool wait = true)
     {
-        var replies = vm.DisplayMessages.Count(m => m.Role == MessageRole.Assistant);
+        var count = vm.DisplayMessages.Count;
         vm.InputText = text;
         vm.Send.Execute(null);
         if (wait)
-            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count(m => m.Role == MessageRole.Assistant) > replies);
+            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count > count + 1);
     }
 
     private static string LastReply(AgentViewModel vm) =>
@@ -129,5 +129,31 @@ public class AgentChatTests
         var snapshot = Assert.Single(agent.GetBackgroundTaskSnapshots(vm.CurrentConversationId));
         Assert.True(await vm.CancelBackgroundTaskAsync(snapshot.TaskId));
         await Until(() => agent.GetBackgroundTaskSnapshots(vm.CurrentConversationId).Single().Status == BackgroundTaskStatus.Cancelled);
+    }
+
+    [Fact]
+    public async Task SelectedObjectsAreUploadedOnMessageCreated_AndErrorsEndTheTurn()
+    {
+        using var vm = await ViewModel();
+        var doc = global::Rhino.RhinoDoc.ActiveDoc;
+        doc.Objects.Find(doc.Objects.AddPoint(new global::Rhino.Geometry.Point3d(7, 8, 9)))!.Select(true);
+        await Send(vm, "what is selected?");
+        using var http = new HttpClient();
+        await Until(() => http.GetStringAsync(PlugInHost.ApiUrl + "/stub/records").Result.Contains("selection-context"));
+
+        await Send(vm, "/tool execute_code {not json");
+        Assert.Contains("must be a JSON object", vm.DisplayMessages.Last().Content);
+        var settings = ServiceContainer.Instance.Resolve<IAlmetecSettings>();
+        var url = settings.ApiBaseUrl;
+        settings.ApiBaseUrl = "http://127.0.0.1:9";
+        try
+        {
+            await Send(vm, "anyone there?");
+        }
+        finally
+        {
+            settings.ApiBaseUrl = url;
+        }
+        Assert.Contains("Connection refused", vm.DisplayMessages.Last().Content);
     }
 }
