@@ -1,5 +1,5 @@
 // Stand-in for the Rhino host's SDK (RhinoCommon): the application object, plug-ins, commands,
-// command-line input, aliases and panels. The host program supplies typed lines through
+// command-line input and history, aliases and panels. The host program supplies typed lines through
 // RhinoApp.CommandLineInput, runs them with RhinoApp.RunScript and shows panels on Panels' events.
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -16,9 +16,11 @@ namespace Rhino
 
         public static Version Version { get; } = new(8, 0, 0, 0);
         public static Func<string?>? CommandLineInput { get; set; }
-        public static void Write(string message) { lock (Out) Out.Write(message); }
+        static readonly System.Text.StringBuilder History = new();
+        public static string CommandHistoryWindowText { get { lock (Out) return History.ToString(); } }
+        public static void Write(string message) { lock (Out) { Out.Write(message); History.Append(message); } }
         public static void WriteLine() => WriteLine("");
-        public static void WriteLine(string message) { lock (Out) Out.WriteLine(message); }
+        public static void WriteLine(string message) => Write(message + Environment.NewLine);
         public static void WriteLine(string format, params object?[] args) => WriteLine(string.Format(format, args));
 
         public static bool InvokeRequired => Eto.Forms.Application.Instance is { IsUIThread: false };

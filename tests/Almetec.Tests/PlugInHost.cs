@@ -36,6 +36,9 @@ public static class PlugInHost
         SetEnv("HOME", home);
         SetEnv("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         SetEnv("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        // .NET names a special folder only once it exists; else the plug-in's files land in the working folder.
+        Directory.CreateDirectory(Path.Combine(home, ".config"));
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
     }
 
     public static void EnsureLoaded()

@@ -181,6 +181,7 @@ public class CommandViewModel : ViewModelBase
     {
         var state = ActiveState;
         _editingCommandId = state.Id;
+        state.CommandName = ActiveCommandName;
         var summary = state.ToSummary();
         var existingIndex = FindCommandIndex(summary.Id);
         if (existingIndex >= 0) Commands[existingIndex] = summary;

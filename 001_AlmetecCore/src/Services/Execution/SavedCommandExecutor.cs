@@ -50,7 +50,7 @@ public class SavedCommandExecutor
             TimeoutMs = 300_000,
         };
 
-        return await _codeExecutor.ExecuteAsync(request, ct);
+        return await _codeExecutor.ExecuteAsync(request, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -70,6 +70,6 @@ public class SavedCommandExecutor
         }
 
         // Lookup by name gives the same result as running by the stored id.
-        return await ExecuteByIdAsync(summary.Id, ct);
+        return await ExecuteByIdAsync(summary.Id, ct).ConfigureAwait(false);
     }
 }
