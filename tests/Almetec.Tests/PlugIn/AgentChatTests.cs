@@ -38,7 +38,7 @@ public class AgentChatTests
         vm.InputText = text;
         vm.Send.Execute(null);
         if (wait)
-            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count > count + 1);
+            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count > count && vm.DisplayMessages.Last().Role != MessageRole.User);
     }
 
     private static string LastReply(AgentViewModel vm) =>
