@@ -14,7 +14,7 @@
 // the next "/tool" line) asks for that client tool; tool results get a reply quoting them; any
 // other prompt gets a reply built from the prompt.
 // Test routes: POST /stub/usage {"email","credit_balance","next_expiration"?} sets an account's
-// usage; POST /stub/expire drops all access tokens; GET /stub/records lists what undo, feedback,
+// usage (accounts start unpaid, and /v1/messages refuses an unpaid account); POST /stub/expire drops all access tokens; GET /stub/records lists what undo, feedback,
 // selection-context and /v1/commands received.
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -218,6 +218,15 @@ app.MapPost("/v1/messages", async (HttpContext ctx) =>
     {
         await res.WriteAsync($"event: {name}\ndata: {JsonSerializer.Serialize(data, plain)}\n\n");
         await res.Body.FlushAsync();
+    }
+
+    // Credits are the backend's own check: an unpaid account (no balance set through /stub/usage)
+    // is refused, as the service refuses an account with no credits left.
+    var balance = usage.TryGetValue(Who(ctx.Request)!, out var paid) ? paid["credit_balance"]?.ToString() : null;
+    if (!decimal.TryParse(balance, System.Globalization.CultureInfo.InvariantCulture, out var credits) || credits <= 0)
+    {
+        await Send("error", new { error_code = "USAGE_LIMIT_EXCEEDED", message = "No credits left on this account." });
+        return;
     }
 
     await Send("message_created", new { message_id = Guid.NewGuid() });

@@ -23,6 +23,7 @@ public static class PlugInHost
 {
     public const string Email = "user@example.com";
     public const string Password = "secret";
+    public const string UnpaidEmail = "unpaid@example.com";
     private static readonly object Sync = new();
     private static Process? _server;
 
@@ -48,6 +49,8 @@ public static class PlugInHost
                 return;
             _server = StartBackend(out var url);
             ApiUrl = url;
+            using (var http = new HttpClient())
+                http.PostAsync(url + "/stub/usage", new StringContent($"{{\"email\":\"{Email}\",\"credit_balance\":1000}}")).Wait();
             SetEnv("ALMETEC_API_URL", url);
             LocalPort = FreePort();
             SetEnv("ALMETEC_SERVER_PORT", LocalPort.ToString());
@@ -68,7 +71,7 @@ public static class PlugInHost
         {
             ArgumentList = { Path.Combine(root, "stubs", "AlmetecServer", "bin", configuration, "net8.0", "AlmetecServer.dll"), "0" },
             RedirectStandardOutput = true,
-            Environment = { ["ALMETEC_STUB_ACCOUNTS"] = $"{Email}:{Password}", ["ALMETEC_STUB_COMPACT_CHARS"] = "20000" },
+            Environment = { ["ALMETEC_STUB_ACCOUNTS"] = $"{Email}:{Password};{UnpaidEmail}:{Password}", ["ALMETEC_STUB_COMPACT_CHARS"] = "20000" },
         };
         var process = Process.Start(info)!;
         var line = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException("backend stand-in did not start");

@@ -17,17 +17,18 @@ public class AgentChatTests
         var auth = ServiceContainer.Instance.Resolve<IAuthService>();
         if (!auth.IsLoggedIn)
             await auth.LoginAsync(PlugInHost.Email, PlugInHost.Password);
+        await Until(() => !ServiceContainer.Instance.Resolve<IAgenticService>().HasActiveTurn);
         var vm = ServiceContainer.Instance.Resolve<AgentViewModel>();
         vm.CreateNewConversation();
         return vm;
     }
 
-    internal static async Task Until(Func<bool> condition, int seconds = 30)
+    internal static async Task Until(Func<bool> condition, int seconds = 30, Func<string>? describe = null)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < end, "timed out");
+            Assert.True(DateTime.UtcNow < end, "timed out; " + describe?.Invoke());
             await Task.Delay(50);
         }
     }
@@ -38,7 +39,8 @@ public class AgentChatTests
         vm.InputText = text;
         vm.Send.Execute(null);
         if (wait)
-            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count > count && vm.DisplayMessages.Last().Role != MessageRole.User);
+            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count > count && vm.DisplayMessages.Last().Role != MessageRole.User, 30,
+                () => string.Join(" | ", vm.DisplayMessages.Select(m => m.Role + ": " + m.Content)));
     }
 
     private static string LastReply(AgentViewModel vm) =>

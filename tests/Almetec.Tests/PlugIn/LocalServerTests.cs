@@ -28,6 +28,7 @@ public class LocalServerTests
     [Fact]
     public async Task Execute_NeedsTheSecret_RunsCode_AndAnswers409WhileBusy()
     {
+        PlugInHost.EnsureLoaded();
         var before = RhinoDoc.ActiveDoc.Objects.Count();
         var body = "{\"code\":\"doc.Objects.AddPoint(new Point3d(5,5,5)); Console.WriteLine(\\\"via http\\\");\"}";
         Assert.Equal(HttpStatusCode.Unauthorized, (await Client(false).PostAsync("/execute", Json(body))).StatusCode);
