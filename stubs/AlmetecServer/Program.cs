@@ -12,7 +12,7 @@
 //                               /v1/messages compacts first (default 400000)
 // Agent: a user message line "/tool <name> <json input>" (JSON may run over several lines, up to
 // the next "/tool" line) asks for that client tool; tool results get a reply quoting them; any
-// other prompt gets a reply built from the prompt.
+// other prompt gets a reply built from the prompt and a summary of the context's attachments.
 // Test routes: POST /stub/usage {"email","credit_balance","next_expiration"?} sets an account's
 // usage; POST /stub/expire drops all access tokens; GET /stub/records lists what undo, feedback,
 // selection-context and /v1/commands received.
@@ -283,6 +283,10 @@ app.MapPost("/v1/messages", async (HttpContext ctx) =>
     {
         var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
         reply = $"Stand-in reply to \"{text}\": {words} words, {text.Length} characters, message {msgs.Count} of this conversation.";
+        if (body["context"]?["attachments"] is JsonObject att)
+            reply += "\nAttachments: " + string.Join("; ", att.Where(p => p.Value != null).Select(p => p.Value is JsonArray images && p.Key == "images"
+                ? "images: " + string.Join(", ", images.Select(i => $"{Str(i?["media_type"])} {Str(i?["file_name"]) ?? Str(i?["source"])} ({Str(i?["data"])?.Length} base64 characters)"))
+                : $"{p.Key}: {Str(p.Value) ?? p.Value!.ToJsonString()}"));
     }
 
     foreach (var chunk in reply.Chunk(reply.Length / 4 + 1))

@@ -189,7 +189,8 @@ namespace Rhino
                 if (i < 0) { cur.Add(b); if (b is RhinoObject o) RaiseAdd(o); continue; }
                 var old = cur[i]!;
                 cur[i] = b;
-                if (old is RhinoObject oo) { oo.IsDeleted = true; RaiseReplace(oo, (RhinoObject)b); }
+                // As in Rhino, an object replaced by undo is also reported deleted.
+                if (old is RhinoObject oo) { oo.IsDeleted = true; RaiseReplace(oo, (RhinoObject)b); RaiseDelete(oo); }
             }
         }
 

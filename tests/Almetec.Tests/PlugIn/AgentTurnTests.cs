@@ -9,7 +9,7 @@ namespace Almetec.Tests.PlugIn;
 
 public class AgentTurnTests
 {
-    internal static async Task<(string Reply, List<string> Tools)> RunTurn(string prompt, ConversationState? state = null)
+    internal static async Task<(string Reply, List<string> Tools)> RunTurn(string prompt, ConversationState? state = null, AttachmentSnapshot? attachments = null)
     {
         PlugInHost.EnsureLoaded();
         var auth = ServiceContainer.Instance.Resolve<IAuthService>();
@@ -25,7 +25,7 @@ public class AgentTurnTests
         try
         {
             state ??= new ConversationState { Id = ConversationState.NewId() };
-            await agent.RunAsync(new RunRequest { Prompt = prompt, State = state, Mode = ConversationMode.Agentic }, CancellationToken.None);
+            await agent.RunAsync(new RunRequest { Prompt = prompt, State = state, Mode = ConversationMode.Agentic, Attachments = attachments }, CancellationToken.None);
         }
         finally
         {

@@ -38,7 +38,7 @@ public class LocalServerTests
         Assert.Equal(before + 1, RhinoDoc.ActiveDoc.Objects.Count());
 
         var gate = ServiceContainer.Instance.Resolve<ExecutionGate>();
-        Assert.True(gate.TryAcquire());
+        Assert.True(SpinWait.SpinUntil(gate.TryAcquire, 2000)); // the server frees the gate just after answering
         try
         {
             Assert.Equal(HttpStatusCode.Conflict, (await Client(true).PostAsync("/execute", Json(body))).StatusCode);
