@@ -134,6 +134,22 @@ public class AgentChatTests
     }
 
     [Fact]
+    public async Task BackgroundTask_TakesGuidanceAndItsEndWakesATurnThatReportsIt()
+    {
+        using var vm = await ViewModel();
+        var agent = ServiceContainer.Instance.Resolve<IAgenticService>();
+        await Send(vm, "/tool delegate " + JsonSerializer.Serialize(new { subagent_type = "modeler", task = SlowCode }));
+        var taskId = Assert.Single(agent.GetBackgroundTaskSnapshots(vm.CurrentConversationId)).TaskId;
+        await Send(vm, "/tool send_to_subagent " + JsonSerializer.Serialize(new { task_id = taskId, message = "also paint it red" }));
+        Assert.Contains("Delivered to background task", LastReply(vm));
+
+        await Until(() => agent.GetBackgroundTaskSnapshots(vm.CurrentConversationId).Single().Status == BackgroundTaskStatus.Completed);
+        await Until(() => vm.DisplayMessages.Count(m => m.Role == MessageRole.Assistant) >= 3 && !vm.IsProcessing);
+        Assert.Contains($"completed. task_id={taskId}", LastReply(vm));
+        Assert.Contains("also paint it red", LastReply(vm));
+    }
+
+    [Fact]
     public async Task SelectedObjectsAreUploadedOnMessageCreated_AndErrorsEndTheTurn()
     {
         using var vm = await ViewModel();
