@@ -38,10 +38,9 @@ public class ConversationManager
             _summaries[summary.Id] = summary;
         }
 
-        var activeId = Guid.TryParse(_store.GetActiveId(), out var id) && _summaries.ContainsKey(id)
-            ? id
-            : _summaries.Values.OrderByDescending(s => s.UpdatedAt).Select(s => s.Id).FirstOrDefault();
-        Activate(activeId == Guid.Empty ? NewState() : LoadState(activeId));
+        Activate(Guid.TryParse(_store.GetActiveId(), out var id) && _summaries.ContainsKey(id)
+            ? LoadState(id)
+            : NewestOrNew());
     }
 
     public IEnumerable<ConversationState.Summary> GetList()
@@ -93,12 +92,14 @@ public class ConversationManager
         if (deleted)
             _store.Delete(ActiveId.ToString());
 
-        var next = _summaries.Values.OrderByDescending(s => s.UpdatedAt).Select(s => s.Id).FirstOrDefault();
-        Activate(next == Guid.Empty ? NewState() : LoadState(next));
+        Activate(NewestOrNew());
         return deleted;
     }
 
     private static ConversationState NewState() => new() { Id = ConversationState.NewId() };
+
+    private ConversationState NewestOrNew() =>
+        _summaries.Count == 0 ? NewState() : LoadState(_summaries.Values.MaxBy(s => s.UpdatedAt)!.Id);
 
     private ConversationState LoadState(Guid id)
     {

@@ -218,10 +218,7 @@ public static class TimelineManualCommitPlanner
                 branchUuid,
                 expectedHeadUuid,
                 request.Message,
-                request.Description,
-                TurnId: null,
-                StepId: null,
-                ConversationId: null),
+                request.Description),
             TimelineTier.Commit);
     }
 }
