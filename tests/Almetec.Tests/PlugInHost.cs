@@ -61,6 +61,14 @@ public static class PlugInHost
         }
     }
 
+    public static async Task EnsureLoggedInAsync()
+    {
+        EnsureLoaded();
+        var auth = Almetec.Core.DI.ServiceContainer.Instance.Resolve<Almetec.Core.Services.IAuthService>();
+        if (!auth.IsLoggedIn)
+            await auth.LoginAsync(Email, Password);
+    }
+
     private static Process StartBackend(out string url)
     {
         var root = AppContext.BaseDirectory;

@@ -16,10 +16,7 @@ public class SavedCommandTests
     // Opens the Commands tab's view model, joined to the alias registrar as CommandView joins them.
     private static async Task<CommandViewModel> OpenCommands()
     {
-        PlugInHost.EnsureLoaded();
-        var auth = ServiceContainer.Instance.Resolve<IAuthService>();
-        if (!auth.IsLoggedIn)
-            await auth.LoginAsync(PlugInHost.Email, PlugInHost.Password);
+        await PlugInHost.EnsureLoggedInAsync();
         var vm = ServiceContainer.Instance.Resolve<CommandViewModel>();
         var registrar = ServiceContainer.Instance.Resolve<RhinoCommandRegistrar>();
         vm.SaveRequested += () =>

@@ -13,10 +13,7 @@ public class AgentChatTests
 {
     private static async Task<AgentViewModel> ViewModel()
     {
-        PlugInHost.EnsureLoaded();
-        var auth = ServiceContainer.Instance.Resolve<IAuthService>();
-        if (!auth.IsLoggedIn)
-            await auth.LoginAsync(PlugInHost.Email, PlugInHost.Password);
+        await PlugInHost.EnsureLoggedInAsync();
         await Until(() => !ServiceContainer.Instance.Resolve<IAgenticService>().HasActiveTurn);
         var vm = ServiceContainer.Instance.Resolve<AgentViewModel>();
         vm.CreateNewConversation();

@@ -11,10 +11,7 @@ public class AgentTurnTests
 {
     internal static async Task<(string Reply, List<string> Tools)> RunTurn(string prompt, ConversationState? state = null, AttachmentSnapshot? attachments = null)
     {
-        PlugInHost.EnsureLoaded();
-        var auth = ServiceContainer.Instance.Resolve<IAuthService>();
-        if (!auth.IsLoggedIn)
-            await auth.LoginAsync(PlugInHost.Email, PlugInHost.Password);
+        await PlugInHost.EnsureLoggedInAsync();
         var agent = ServiceContainer.Instance.Resolve<IAgenticService>();
         var reply = "";
         var tools = new List<string>();

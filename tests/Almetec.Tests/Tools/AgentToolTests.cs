@@ -133,10 +133,7 @@ public class AgentToolTests
     [Fact]
     public async Task UndoOfAnAgentStep_IsReportedForItsConversation()
     {
-        PlugInHost.EnsureLoaded();
-        var auth = ServiceContainer.Instance.Resolve<IAuthService>();
-        if (!auth.IsLoggedIn)
-            await auth.LoginAsync(PlugInHost.Email, PlugInHost.Password);
+        await PlugInHost.EnsureLoggedInAsync();
         var doc = RhinoDoc.ActiveDoc;
         var id = doc.Objects.AddPoint(new Point3d(3, 3, 3));
         var conversation = Guid.NewGuid();
