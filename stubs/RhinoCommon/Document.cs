@@ -123,9 +123,12 @@ namespace Rhino
         public bool EndUndoRecord(uint undoRecordSerialNumber)
         {
             if (_undoDepth == 0 || undoRecordSerialNumber != _serial) return false;
-            if (--_undoDepth == 0) _undo.Push((_undoBefore!, Ser.Clone(S)));
+            // As in Rhino, a record keeps a step only when the content changed; selection is no change.
+            if (--_undoDepth == 0 && Content(_undoBefore!) != Content(S)) _undo.Push((_undoBefore!, Ser.Clone(S)));
             return true;
         }
+
+        static string Content(DocState s) => System.Text.RegularExpressions.Regex.Replace(Json(s)!, "\"_selected\":(true|false)", "");
 
         public bool UndoActive { get; private set; }
 

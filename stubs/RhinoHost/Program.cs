@@ -45,6 +45,8 @@ Panels.PanelOpened += (type, caption) =>
     var form = new Form { Title = caption, ClientSize = new Eto.Drawing.Size(480, 720), Content = (Control)Activator.CreateInstance(type)! };
     form.Closed += (_, _) =>
     {
+        // A closed panel is disposed, so its own Dispose unhooks it from the plug-in's services.
+        form.Content.Dispose();
         windows.Remove(type);
         Panels.ClosePanel(type.GUID);
     };
