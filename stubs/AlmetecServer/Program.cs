@@ -11,8 +11,9 @@
 //   ALMETEC_STUB_COMPACT_CHARS  history size (characters of the messages JSON) above which
 //                               /v1/messages compacts first (default 400000)
 // Agent: a user message line "/tool <name> <json input>", also right after the client's
-// "[User Guidance]: " prefix (JSON may run over several lines, up to the next "/tool" line) asks for that client tool; tool results get a reply quoting them; any
-// other prompt gets a reply built from the prompt and a summary of the context's attachments.
+// "[User Guidance]: " prefix (JSON may run over several lines, up to the next "/tool" line), asks
+// for that client tool; tool results get a reply quoting them; any other prompt gets a reply
+// built from the prompt and a summary of the context's attachments.
 // Test routes: POST /stub/usage {"email","credit_balance","next_expiration"?} sets an account's
 // usage (accounts start unpaid, and /v1/messages refuses an unpaid account); POST /stub/expire drops all access tokens; GET /stub/records lists what undo, feedback,
 // selection-context and /v1/commands received.
