@@ -120,9 +120,16 @@ public static class DwgTextExtractor
                 continue;
 
             var code = value[++i];
-            if (code is 'P' or 'p')
+            if (code == 'P')
             {
                 sb.Append('\n');
+                continue;
+            }
+
+            // Lowercase \p carries paragraph formatting up to its ';', not a line break.
+            if (code == 'p')
+            {
+                i = SkipMTextParameter(value, i);
                 continue;
             }
 
