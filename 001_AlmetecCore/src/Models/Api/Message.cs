@@ -24,10 +24,10 @@ public class Message
     public static Message Assistant(JsonElement rawMessage)
     {
         // Clone detaches the content from the caller's document. When "content" is missing this
-        // yields a default JsonElement.
+        // yields an empty array.
         var content = rawMessage.TryGetProperty("content", out var c)
             ? c.Clone()
-            : default;
+            : JsonDocument.Parse("[]").RootElement.Clone();
         return new Message
         {
             Role = MessageRole.Assistant,
