@@ -278,7 +278,7 @@ public sealed class BackgroundTaskRegistry
 
             // If the task is already terminal, nothing is rolled back; the rollback would
             // otherwise overwrite a newer result.
-            if (entry.Status is not (BackgroundTaskStatus.Running or BackgroundTaskStatus.Resuming))
+            if (!IsActive(entry.Status))
             {
                 return;
             }
