@@ -45,5 +45,9 @@ public class RhinoExecutionTests
         Assert.Equal(ExecutionErrorType.Runtime, runtime.ErrorType);
         Assert.Contains("boom", runtime.Error);
         Assert.Empty(doc.Objects);
+
+        var throwBodied = await Run("int Later() => throw new NotImplementedException(\"later\");\nLater();");
+        Assert.Equal(ExecutionErrorType.Runtime, throwBodied.ErrorType);
+        Assert.Contains("later", throwBodied.Error);
     }
 }

@@ -224,7 +224,9 @@ public sealed class CooperativeCancellationRewriter : CSharpSyntaxRewriter
     {
         // void methods, and async methods returning a plain Task or ValueTask, cannot use return
         // with a value, so the expression becomes a plain statement.
-        StatementSyntax body = ReturnsNoValue(returnType, modifiers)
+        StatementSyntax body = expressionBody.Expression is ThrowExpressionSyntax throwExpression
+            ? SyntaxFactory.ThrowStatement(throwExpression.Expression)
+            : ReturnsNoValue(returnType, modifiers)
             ? SyntaxFactory.ExpressionStatement(expressionBody.Expression)
             : SyntaxFactory.ReturnStatement(expressionBody.Expression);
 
