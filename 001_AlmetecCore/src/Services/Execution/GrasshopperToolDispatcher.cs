@@ -86,10 +86,11 @@ public sealed class GrasshopperToolDispatcher
                     return false;
                 }
 
-                // The input element is captured and is deserialized only when the op runs. For
-                // this reason an invalid query is reported at execution time, not during
+                // A copy of the input element is captured and is deserialized only when the op
+                // runs. For this reason an invalid query is reported at execution time, not during
                 // preparation.
-                prepared = new GrasshopperPreparedOp(kind, ct => SearchComponentsAsync(input, ct));
+                JsonElement searchInput = input.Clone();
+                prepared = new GrasshopperPreparedOp(kind, ct => SearchComponentsAsync(searchInput, ct));
                 return true;
             case GrasshopperToolKind.ReadCanvas:
                 if (!TryPrepareRead(out error))
