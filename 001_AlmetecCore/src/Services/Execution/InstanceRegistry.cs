@@ -102,14 +102,18 @@ public sealed class InstanceRegistry : IDisposable
     private static void WithMutex(Action action)
     {
         using var mutex = new Mutex(false, MutexName);
+        bool owned;
         try
         {
-            mutex.WaitOne(TimeSpan.FromSeconds(5));
+            owned = mutex.WaitOne(TimeSpan.FromSeconds(5));
         }
         catch (AbandonedMutexException)
         {
             // Previous holder crashed — we own it now, that's fine.
+            owned = true;
         }
+        if (!owned)
+            throw new TimeoutException("Timed out waiting for the instance registry lock.");
         try
         {
             action();
