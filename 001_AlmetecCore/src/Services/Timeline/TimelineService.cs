@@ -263,9 +263,12 @@ public static class TimelineRefreshSnapshotPlanner
             // than the request list and callers cannot tell which commits failed.
             try
             {
-                // The null-forgiving operator only silences the compiler; a null returned by
-                // createDiff is still added to the list.
-                diffs.Add(createDiff(request)!);
+                // A null returned by createDiff is skipped like a failed entry.
+                var diff = createDiff(request);
+                if (diff is not null)
+                {
+                    diffs.Add(diff);
+                }
             }
             catch
             {
