@@ -14,11 +14,14 @@ public sealed record TimelineCommitRecord(
     string? PrevUuid,
     TimelineTier Tier,
     string Message,
-    string Description,
+    string? Description,
     string? TurnId,
     string? StepId,
     string? ConversationId,
-    DateTimeOffset CreatedAt);
+    DateTimeOffset CreatedAt)
+{
+    public string Message { get; init; } = Message ?? string.Empty;
+}
 
 public sealed class TimelineGcOptions
 {
