@@ -410,12 +410,13 @@ public class CommandViewModel : ViewModelBase
     private async Task OnRunSelectedAsync()
     {
         if (SelectedCommand == null) return;
+        var cmd = SelectedCommand;
         IsProcessing = true;
-        StatusText = $"Running: {SelectedCommand.Name}...";
+        StatusText = $"Running: {cmd.Name}...";
         try
         {
-            var result = await _savedCommandExecutor.ExecuteByIdAsync(SelectedCommand.Id);
-            StatusText = result.Success ? $"'{SelectedCommand.Name}' completed" : $"'{SelectedCommand.Name}' failed: {result.Error}";
+            var result = await _savedCommandExecutor.ExecuteByIdAsync(cmd.Id);
+            StatusText = result.Success ? $"'{cmd.Name}' completed" : $"'{cmd.Name}' failed: {result.Error}";
         }
         finally { IsProcessing = false; }
     }
