@@ -175,10 +175,18 @@ namespace Almetec.Core.ViewModels
         {
             if (IsLoggedIn)
             {
-                await _authService.LogoutAsync();
-                UpdateAuthState();
-                CreditText = "0";
-                IsLowCredit = false;
+                try
+                {
+                    await _authService.LogoutAsync();
+                    UpdateAuthState();
+                    CreditText = "0";
+                    IsLowCredit = false;
+                }
+                catch
+                {
+                    // Logout failed - show the state the auth service still reports
+                    UpdateAuthState();
+                }
             }
             else
             {
