@@ -820,7 +820,8 @@ public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable, IChat
         // disposed, so the superseded run sees cancellation.
         _requestCts?.Cancel();
         _requestCts?.Dispose();
-        _requestCts = new CancellationTokenSource();
+        var cts = new CancellationTokenSource();
+        _requestCts = cts;
 
         var request = new RunRequest
         {
@@ -836,23 +837,26 @@ public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable, IChat
         };
 
         // Set before RunAsync starts, so events raised during the run pass the owner guards. The
-        // finally block clears it whatever way the run ends.
+        // finally block clears it when the run ends, unless a newer request has replaced this one.
         _isRequestOwner = true;
         try
         {
-            await AgenticService.RunAsync(request, _requestCts.Token);
+            await AgenticService.RunAsync(request, cts.Token);
         }
         catch (OperationCanceledException)
         {
             // This is a valid cancellation result, but only if we were the active request
-            if (_isRequestOwner)
+            if (_isRequestOwner && ReferenceEquals(_requestCts, cts))
             {
                 StreamingCancelled?.Invoke();
             }
         }
         finally
         {
-            _isRequestOwner = false;
+            if (ReferenceEquals(_requestCts, cts))
+            {
+                _isRequestOwner = false;
+            }
             // Attachments are per-run; the engine captured a snapshot for the run's duration,
             // so drop the live list now to keep the next turn from re-uploading the same items.
             Attachments?.ClearTransient();
