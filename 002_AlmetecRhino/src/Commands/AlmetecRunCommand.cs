@@ -33,8 +33,8 @@ public class AlmetecRunCommand : Command
         var gs = new GetString();
         gs.SetCommandPrompt("Command name");
         gs.AcceptNothing(true);
-        // Option names cannot hold spaces, so underscores stand in for them here and are turned
-        // back into spaces once the user picks one.
+        // Option names cannot hold spaces, so underscores stand in for them here and the picked
+        // option is mapped back to its saved name once the user picks one.
         foreach (var c in saved.OrderBy(c => c.Name))
             gs.AddOption(c.Name.Replace(" ", "_"));
 
@@ -42,7 +42,10 @@ public class AlmetecRunCommand : Command
 
         string? input = null;
         if (result == GetResult.Option)
-            input = gs.Option()?.EnglishName.Replace("_", " ");
+        {
+            var picked = gs.Option()?.EnglishName;
+            input = saved.FirstOrDefault(c => string.Equals(c.Name.Replace(" ", "_"), picked, StringComparison.Ordinal))?.Name;
+        }
         else if (result == GetResult.String)
             input = gs.StringResult()?.Trim().Trim('"');
         else

@@ -130,13 +130,18 @@ public class SavedCommandTests
     }
 
     [Fact]
-    public async Task AlmetecRunOfAnUnknownName_SaysSo()
+    public async Task AlmetecRunOfAPickedNameWithAnUnderscore_RunsIt_OfAnUnknownName_SaysSo()
     {
-        await CreateAndSave(await OpenCommands());
+        var vm = await OpenCommands();
+        var name = await Draft(vm) + "_v2";
+        vm.CompleteRename(name);
+        vm.Save.Execute(null);
         var start = RhinoApp.CommandHistoryWindowText.Length;
 
+        RhinoApp.RunScript("AlmetecRun " + name, false);
         RhinoApp.RunScript("AlmetecRun NoSuchCommand", false);
 
+        Assert.Contains($"Command '{name}' completed.", RhinoApp.CommandHistoryWindowText[start..]);
         Assert.Contains("Command not found: NoSuchCommand", RhinoApp.CommandHistoryWindowText[start..]);
     }
 
