@@ -101,9 +101,9 @@ namespace Almetec.Rhino.Services.Analysis.TypeAnalyzers
                 // The axis comes from the skew-symmetric part of the rotation matrix, e.g. 90
                 // degrees about Z gives (0,0,2), unitized to (0,0,1).
                 axis = new global::Rhino.Geometry.Vector3d(
-                    col2.Y - col1.Z,
-                    col0.Z - col2.X,
-                    col1.X - col0.Y
+                    col1.Z - col2.Y,
+                    col2.X - col0.Z,
+                    col0.Y - col1.X
                 );
                 axis.Unitize();
             }
