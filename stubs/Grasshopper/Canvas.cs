@@ -36,17 +36,14 @@ namespace Grasshopper.GUI.Canvas
             public string Extension { get; } = extension;
         }
 
-        // Draws the region (canvas units at zoom 1) as a row-major grid of square tiles, the grid chosen so
-        // that columns == round(sqrt(tiles * width / height)), which is how the tiles are laid back out.
+        // Draws the region (canvas units at zoom 1) as a row-major grid of square tiles of a fixed
+        // side; the out value is the size of the whole image.
         public List<string> GenerateHiResImage(Rectangle region, GH_ImageSettings settings, out Size size)
         {
             size = region.Size;
             var files = new List<string>();
             if (Document is null || region.Width <= 0 || region.Height <= 0) return files;
-            int side = 2048, columns, rows;
-            while ((columns = (region.Width + side - 1) / side) * (rows = (region.Height + side - 1) / side) > 1
-                   && (int)Math.Round(Math.Sqrt(columns * rows * (double)region.Width / region.Height)) != columns)
-                side += side / 8;
+            int side = 2048, columns = (region.Width + side - 1) / side, rows = (region.Height + side - 1) / side;
             for (var r = 0; r < rows; r++)
                 for (var c = 0; c < columns; c++)
                 {

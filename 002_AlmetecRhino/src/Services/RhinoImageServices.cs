@@ -82,10 +82,10 @@ public class RhinoImageServices : IImageServices
         {
             Directory.CreateDirectory(tempFolder);
 
-            var tilePaths = GenerateHiResImageTiles(ghCanvas, region, tempFolder);
+            var tilePaths = GenerateHiResImageTiles(ghCanvas, region, tempFolder, out var totalSize);
             if (tilePaths.Count == 0) return null;
 
-            using var stitched = StitchTiles(tilePaths, region);
+            using var stitched = StitchTiles(tilePaths, region, totalSize);
             if (stitched == null) return null;
 
             using var resized = ResizeImage(stitched, MaxImageDimension);
@@ -124,8 +124,9 @@ public class RhinoImageServices : IImageServices
     /// <summary>
     /// Invokes GH_Canvas.GenerateHiResImage(Rectangle, GH_ImageSettings, out Size) via reflection.
     /// </summary>
-    private static List<string> GenerateHiResImageTiles(object canvas, Rectangle region, string tempFolder)
+    private static List<string> GenerateHiResImageTiles(object canvas, Rectangle region, string tempFolder, out Size totalSize)
     {
+        totalSize = Size.Empty;
         // Every failed reflection step returns an empty list, which the caller treats as a failed
         // capture.
         var tilePaths = new List<string>();
@@ -153,10 +154,11 @@ public class RhinoImageServices : IImageServices
             });
         if (method == null) return tilePaths;
 
-        // The out Size argument has to be present in the array for Invoke, even though its
-        // returned value is not read.
+        // The out Size argument has to be present in the array for Invoke; its returned value
+        // is the size of the whole image.
         var args = new object[] { region, settings, default(Size) };
         var result = method.Invoke(canvas, args);
+        if (args[2] is Size returnedSize) totalSize = returnedSize;
         if (result is not System.Collections.IList returnedTiles) return tilePaths;
 
         tilePaths.Capacity = returnedTiles.Count;
@@ -175,7 +177,7 @@ public class RhinoImageServices : IImageServices
     /// <summary>
     /// Stitches multiple tile images into one bitmap using the source tile dimensions directly.
     /// </summary>
-    private static Bitmap? StitchTiles(List<string> tilePaths, Rectangle region)
+    private static Bitmap? StitchTiles(List<string> tilePaths, Rectangle region, Size totalSize)
     {
         // Every loaded tile is disposed in the finally block, including when a later tile fails to
         // load.
@@ -193,17 +195,21 @@ public class RhinoImageServices : IImageServices
             // before the caller uses the result.
             if (bitmaps.Count == 1) return new Bitmap(bitmaps[0]);
 
-            var aspectRatio = region.Height > 0 ? (double)region.Width / region.Height : 1.0;
-            // The column count follows the region's aspect ratio; for 6 tiles in a 2:1 region,
-            // sqrt(12) rounds to 3 columns and gives 2 rows.
-            var columns = (int)Math.Round(Math.Sqrt(bitmaps.Count * aspectRatio));
-            columns = Math.Clamp(columns, 1, bitmaps.Count);
-
-            var rows = (int)Math.Ceiling(bitmaps.Count / (double)columns);
             // Cells are sized to the largest tile, so smaller edge tiles leave white margins
             // instead of overlapping.
             var tileWidth = bitmaps.Max(t => t.Width);
             var tileHeight = bitmaps.Max(t => t.Height);
+
+            var aspectRatio = region.Height > 0 ? (double)region.Width / region.Height : 1.0;
+            // The column count is the number of tiles across the image's reported width. Without
+            // that width it follows the region's aspect ratio; for 6 tiles in a 2:1 region,
+            // sqrt(12) rounds to 3 columns and gives 2 rows.
+            var columns = totalSize.Width > 0
+                ? (int)Math.Ceiling(totalSize.Width / (double)tileWidth)
+                : (int)Math.Round(Math.Sqrt(bitmaps.Count * aspectRatio));
+            columns = Math.Clamp(columns, 1, bitmaps.Count);
+
+            var rows = (int)Math.Ceiling(bitmaps.Count / (double)columns);
 
             var stitched = new Bitmap(tileWidth * columns, tileHeight * rows);
             using var graphics = Graphics.FromImage(stitched);
