@@ -3,6 +3,7 @@ using Almetec.Core.Services.Timeline;
 using Almetec.Core.Timeline;
 using Almetec.Tests.PlugIn;
 using Rhino;
+using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
@@ -90,6 +91,21 @@ public sealed class TimelineServiceTests
         Assert.Equal(new[] { fork.CommitUuid, first }, log.Entries.Select(e => e.CommitUuid));
         var diff = (await timeline.DiffAsync(new TimelineDiffRequest(first, fork.CommitUuid), None))!;
         Assert.Equal(TimelineDiffKind.Added, Assert.Single(diff.Entries).Kind);
+    }
+
+    [Fact]
+    public async Task RestoreGivesBackALayoutDetailsScale()
+    {
+        var (timeline, doc) = Start();
+        var page = doc.Views.AddPageView("Sheet", 420, 297)!;
+        var detail = page.AddDetailView("Plan", new Point2d(10, 10), new Point2d(200, 150), DefinedViewportProjection.Top)!;
+        detail.DetailGeometry.SetScale(100, doc.ModelUnitSystem, 1, doc.PageUnitSystem);
+        var scaled = await Commit(timeline, "1:100");
+        detail.DetailGeometry.SetScale(1, doc.ModelUnitSystem, 1, doc.PageUnitSystem);
+        await Commit(timeline, "1:1");
+
+        await timeline.RestoreAsync(new TimelineRestoreRequest(scaled, true), None);
+        Assert.Equal(0.01, Assert.Single(Assert.Single(doc.Views.GetPageViews()).GetDetailViews()).DetailGeometry.PageToModelRatio, 6);
     }
 
     [Fact]

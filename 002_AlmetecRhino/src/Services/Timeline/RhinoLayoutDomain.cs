@@ -253,7 +253,7 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 		// no page-to-model scale, and a zero or negative ratio would not describe one.
 		if (detail.Projection == RhinoTimelineViewProjection.Parallel && detail.PageToModelRatio > 0)
 		{
-			geometry.SetScale(detail.PageToModelRatio, _doc.ModelUnitSystem, 1.0, _doc.PageUnitSystem);
+			geometry.SetScale(1.0, _doc.ModelUnitSystem, detail.PageToModelRatio, _doc.PageUnitSystem);
 		}
 
 		// Stamping again keeps the identity on newly added details so the next restore finds them
