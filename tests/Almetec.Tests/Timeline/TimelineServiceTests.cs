@@ -94,6 +94,21 @@ public sealed class TimelineServiceTests
     }
 
     [Fact]
+    public async Task RestoreRecreatesDeletedDimensionStylesParentFirst()
+    {
+        var (timeline, doc) = Start();
+        var parent = doc.DimStyles[doc.DimStyles.Add(new DimensionStyle { Name = "Z parent" }, false)]!;
+        var child = doc.DimStyles[doc.DimStyles.Add(new DimensionStyle { Name = "A child", ParentId = parent.Id }, false)]!;
+        var styled = await Commit(timeline, "styles");
+        doc.DimStyles.Delete(child);
+        doc.DimStyles.Delete(parent);
+        await Commit(timeline, "no styles");
+
+        await timeline.RestoreAsync(new TimelineRestoreRequest(styled, true), None);
+        Assert.Equal(doc.DimStyles.FindName("Z parent")!.Id, doc.DimStyles.FindName("A child")!.ParentId);
+    }
+
+    [Fact]
     public async Task RestoreGivesBackALayoutDetailsScale()
     {
         var (timeline, doc) = Start();

@@ -69,12 +69,12 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
         // Blueprints are restored in a fixed kind order so references already exist when a
         // dependent item is read: render contents before materials that point at them, and
         // dimension styles last. Within one kind the order is by name, ordinal, so repeated
-        // restores are deterministic.
-        RhinoResourceTableBlueprintPayload[] payloads = blueprints
+        // restores are deterministic, except that a dimension style's parent comes before it.
+        RhinoResourceTableBlueprintPayload[] payloads = OrderDimensionStyleParentsFirst(blueprints
             .Select(ReadPayload)
             .OrderBy(GetRestoreOrder)
             .ThenBy(payload => payload.Name, StringComparer.Ordinal)
-            .ToArray();
+            .ToArray());
 
         foreach (RhinoResourceTableBlueprintPayload payload in payloads)
         {
@@ -84,6 +84,42 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
         // Set only after every payload restored; if any restore throws, the previous list stays in
         // place.
         RestoredIdentityIds = payloads.Select(payload => payload.IdentityId).ToArray();
+    }
+
+    private static RhinoResourceTableBlueprintPayload[] OrderDimensionStyleParentsFirst(
+        RhinoResourceTableBlueprintPayload[] payloads)
+    {
+        Dictionary<string, RhinoResourceTableBlueprintPayload> styles = payloads
+            .Where(payload => payload.ResourceKind == RhinoTimelineResourceKind.DimensionStyle)
+            .GroupBy(payload => payload.IdentityId, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
+        List<RhinoResourceTableBlueprintPayload> ordered = new();
+        HashSet<RhinoResourceTableBlueprintPayload> visited = new(ReferenceEqualityComparer.Instance);
+
+        void Visit(RhinoResourceTableBlueprintPayload payload)
+        {
+            if (!visited.Add(payload))
+            {
+                return;
+            }
+
+            string? parentRef = payload.ResourceKind == RhinoTimelineResourceKind.DimensionStyle
+                ? payload.Definition?.DimensionStyle?.ParentStyleRef
+                : null;
+            if (parentRef is not null && styles.TryGetValue(parentRef, out RhinoResourceTableBlueprintPayload? parent))
+            {
+                Visit(parent);
+            }
+
+            ordered.Add(payload);
+        }
+
+        foreach (RhinoResourceTableBlueprintPayload payload in payloads)
+        {
+            Visit(payload);
+        }
+
+        return ordered.ToArray();
     }
 
     private IReadOnlyList<RhinoResourceTableBlueprintPayload> CreatePayloads()
