@@ -353,8 +353,15 @@ public sealed class RhinoTurnTimelineHook : ITurnTimelineHook, IDisposable
     // suppressed until promotion/deletion.
     private void OnObjectMutated(object? sender, RhinoObjectEventArgs e) => _manualChangeTracker.MarkDirty();
     private void OnObjectReplaced(object? sender, RhinoReplaceObjectEventArgs e) => _manualChangeTracker.MarkDirty();
-    private void OnObjectAttributesModified(object? sender, RhinoModifyObjectAttributesEventArgs e) =>
+    private void OnObjectAttributesModified(object? sender, RhinoModifyObjectAttributesEventArgs e)
+    {
+        if (RhinoTimelineStampTracker.IsObjectAttributeStampInProgress(e.RhinoObject.Id))
+        {
+            return;
+        }
+
         _manualChangeTracker.MarkDirty();
+    }
 
     public void Dispose()
     {
