@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System;
 using System.Linq;
+using Almetec.Core.Constants;
 using Almetec.Core.Enums;
 using Almetec.Core.Models.Api;
 
@@ -15,7 +16,7 @@ public class CodeExecutionRequest
     /// <summary>
     /// Default of 30000 ms, i.e. 30 seconds per run.
     /// </summary>
-    public int TimeoutMs { get; init; } = 30000;
+    public int TimeoutMs { get; init; } = ExecutionConstants.DefaultTimeoutMs;
     public string ToolUseId { get; init; } = "";
     public Guid TurnId { get; init; }
     public Guid ConversationId { get; init; }

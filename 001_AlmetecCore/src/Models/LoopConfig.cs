@@ -1,3 +1,4 @@
+using Almetec.Core.Constants;
 using Almetec.Core.Models.Api;
 
 namespace Almetec.Core.Models;
@@ -9,7 +10,7 @@ public class LoopConfig
   public TurnContext? Context { get; init; } = null;
 
   /// <summary>Maximum number of API turns before stopping. Default 500.</summary>
-  public int MaxTurns { get; init; } = 500;
+  public int MaxTurns { get; init; } = TurnRunnerConstants.Timing.MaxTurns;
 
   /// <summary>Agent name to use, or null when none is specified.</summary>
   public string? AgentName { get; init; }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Almetec.Core.Constants;
 using Almetec.Core.Helpers;
 using Almetec.Core.Models.Api;
 using Almetec.Core.Services;
@@ -239,7 +240,7 @@ namespace Almetec.Core.ViewModels
         private void UpdateCreditDisplay(decimal creditBalance)
         {
             CreditText = creditBalance.ToString("N0");
-            IsLowCredit = creditBalance <= 10;
+            IsLowCredit = creditBalance <= AppConstants.LowCreditThreshold;
         }
 
         private async Task LoadProfileAndUsageAsync()

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Input;
+using Almetec.Core.Constants;
 using Almetec.Core.Enums;
 using Almetec.Core.Models;
 using Almetec.Core.Models.Api;
@@ -614,7 +615,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable, IChat
         {
             // The short delay lets the turn that just completed finish unwinding before the checks
             // below run again on the captured context.
-            await Task.Delay(250).ConfigureAwait(false);
+            await Task.Delay(TurnRunnerConstants.Timing.BackgroundNotificationBatchDelayMs).ConfigureAwait(false);
             await RunOnCapturedContextAsync(WakeForBackgroundNotificationsOnCapturedContextAsync).ConfigureAwait(false);
         }
         catch

@@ -651,9 +651,9 @@ public class AgenticService : IAgenticService
     private async Task AwaitDebounceAsync(CancellationToken ct)
     {
         var elapsed = (DateTime.UtcNow - _lastTurnEndTime).TotalMilliseconds;
-        if (elapsed >= 200) return;
+        if (elapsed >= TurnRunnerConstants.Timing.MinTurnGapMs) return;
 
-        await Task.Delay((int)(200 - elapsed), ct).ConfigureAwait(false);
+        await Task.Delay((int)(TurnRunnerConstants.Timing.MinTurnGapMs - elapsed), ct).ConfigureAwait(false);
     }
 
     private void ResetState()

@@ -268,7 +268,7 @@ public sealed class LocalCodeExecutionServer : IDisposable
                 Usings = requestBody.Usings ?? new List<string>(),
                 IsTrustedCode = requestBody.Trusted,
                 SelfManagedTransaction = requestBody.SelfManagedTransaction,
-                TimeoutMs = requestBody.TimeoutMs > 0 ? requestBody.TimeoutMs : 30000,
+                TimeoutMs = requestBody.TimeoutMs > 0 ? requestBody.TimeoutMs : ExecutionConstants.DefaultTimeoutMs,
                 TurnId = Guid.NewGuid(),
                 ConversationId = Guid.NewGuid()
             };
@@ -334,7 +334,7 @@ public sealed class LocalCodeExecutionServer : IDisposable
         if (!IsJsonContentType(request.ContentType))
             return RequestBodyReadResult.Fail("Content-Type must be application/json");
 
-        const int maxBytes = 12000000;
+        const int maxBytes = ExecutionConstants.MaxRequestBodyBytes;
         var oversize = RequestBodyReadResult.Fail($"Request body exceeds maximum of {maxBytes} bytes");
         if (request.ContentLength64 > maxBytes)
             return oversize;
@@ -397,9 +397,9 @@ public sealed class LocalCodeExecutionServer : IDisposable
         if (body.TimeoutMs < 0)
             return GrasshopperRouteOutcome.Error(400, "timeout_ms must be >= 0");
 
-        if (body.TimeoutMs > 600000)
+        if (body.TimeoutMs > ExecutionConstants.MaxGrasshopperTimeoutMs)
             return GrasshopperRouteOutcome.Error(400,
-                $"timeout_ms exceeds maximum of {600000}");
+                $"timeout_ms exceeds maximum of {ExecutionConstants.MaxGrasshopperTimeoutMs}");
 
         if (_grasshopper is null)
             return GrasshopperRouteOutcome.Error(501, "Grasshopper is not supported on this instance");
@@ -424,7 +424,7 @@ public sealed class LocalCodeExecutionServer : IDisposable
             // Zero means the 300000 ms default. Values were already limited to 0..600000 above.
             var timeoutMs = body.TimeoutMs > 0
                 ? body.TimeoutMs
-                : 300000;
+                : ExecutionConstants.DefaultGrasshopperTimeoutMs;
             using var timeoutCts = new CancellationTokenSource();
             var timeoutTask = Task.Delay(timeoutMs, timeoutCts.Token);
 

@@ -1,4 +1,5 @@
 using System.Net;
+using Almetec.Core.Constants;
 using Almetec.Core.Enums;
 using Almetec.Core.Models;
 
@@ -47,7 +48,7 @@ public class SavedCommandExecutor
         {
             Code = WebUtility.HtmlDecode(state.CodePair.InteractiveCode),
             Usings = state.CurrentUsings,
-            TimeoutMs = 300_000,
+            TimeoutMs = ExecutionConstants.UserInputTimeoutMs,
         };
 
         return await _codeExecutor.ExecuteAsync(request, ct).ConfigureAwait(false);

@@ -202,7 +202,7 @@ public class ToolExecutor : IToolExecutor
             var hasUserInput = DetectUserInputFunctions(code);
             // Code that asks the user for input gets 300000 ms (five minutes) because the user
             // must respond; all other code gets 30000 ms (thirty seconds).
-            var timeoutMs = hasUserInput ? 300000 : 30000;
+            var timeoutMs = hasUserInput ? ExecutionConstants.UserInputTimeoutMs : ExecutionConstants.DefaultTimeoutMs;
             StatusChanged?.Invoke(hasUserInput ? "Waiting for your input" : "Executing");
 
             var executionRequest = new CodeExecutionRequest

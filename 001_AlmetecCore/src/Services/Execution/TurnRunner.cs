@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text;
 using System.Threading;
+using Almetec.Core.Constants;
 using Almetec.Core.Models;
 using Almetec.Core.Models.Api;
 using Almetec.Core.Enums;
@@ -603,7 +604,7 @@ public class TurnRunner
 
         // Default depth limit is 4; a caller-supplied max_delegate_depth replaces it for this
         // check only.
-        var maxDepth = input.MaxDelegateDepth ?? 4;
+        var maxDepth = input.MaxDelegateDepth ?? TurnRunnerConstants.Timing.MaxDelegateDepth;
         if (delegateDepth >= maxDepth)
         {
             return new ToolResultBlock

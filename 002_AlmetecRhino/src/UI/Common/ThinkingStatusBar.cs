@@ -62,7 +62,7 @@ namespace Almetec.Rhino.UI.Common
             if (_animator.IsAnimating && _timer == null)
             {
                 // Each tick, every 0.4 seconds, advances the animation by one step.
-                _timer = new UITimer { Interval = 0.4 };
+                _timer = new UITimer { Interval = ThinkingAnimationHelper.AnimationIntervalSeconds };
                 _timer.Elapsed += OnTimerTick;
                 _timer.Start();
             }
