@@ -45,8 +45,8 @@ public static class TurnRunnerHelper
     /// </summary>
     public static string? GetCompletionMessage(string? reason, string? explanation, bool hasStreamedContent)
     {
-        bool showExplanation = hasStreamedContent && (reason == "completed" || reason == "cancelled");
-        if (showExplanation)
+        bool suppressMessage = hasStreamedContent && (reason == "completed" || reason == "cancelled");
+        if (suppressMessage)
             return null;
 
         return reason switch

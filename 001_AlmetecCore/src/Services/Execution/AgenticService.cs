@@ -769,11 +769,11 @@ public class AgenticService : IAgenticService
         {
             if (_platform == Platform.Rhino)
             {
-                var acadObjects = snapshot.MentionedItems!.OfType<MentionedObject>().ToList();
-                if (acadObjects.Count > 0)
+                var rhinoObjects = snapshot.MentionedItems!.OfType<MentionedObject>().ToList();
+                if (rhinoObjects.Count > 0)
                 {
-                    attachments.MentionedObjects = JsonSerializer.SerializeToElement(acadObjects, JsonDefaults.Options);
-                    attachments.ObjectAnalysis = _objectAnalyzer?.AnalyzeMentioned(acadObjects.Cast<MentionedItem>().ToList());
+                    attachments.MentionedObjects = JsonSerializer.SerializeToElement(rhinoObjects, JsonDefaults.Options);
+                    attachments.ObjectAnalysis = _objectAnalyzer?.AnalyzeMentioned(rhinoObjects.Cast<MentionedItem>().ToList());
                 }
             }
             else if (_platform == Platform.Revit)

@@ -429,7 +429,7 @@ public sealed class GrasshopperToolDispatcher
     /// </summary>
     private async Task<GrasshopperToolResult> RunLatchedAsync(Func<Task<GrasshopperToolResult>> work)
     {
-        if (!_mutationInProgress.TryBegin(out long cancellationId))
+        if (!_mutationInProgress.TryBegin(out long mutationId))
         {
             return GrasshopperToolResult.Busy("Another Grasshopper mutation is still in progress");
         }
@@ -446,7 +446,7 @@ public sealed class GrasshopperToolDispatcher
                 var (tracker, id) = ((ExecutionStateTracker, long))state!;
                 tracker.Complete(id);
             },
-            (_mutationInProgress, cancellationId));
+            (_mutationInProgress, mutationId));
 
         try
         {
@@ -456,7 +456,7 @@ public sealed class GrasshopperToolDispatcher
         {
             // Complete may be called twice for the same id, once here and once from the lease
             // callback. TryBegin hands out a fresh id for each acquisition.
-            _mutationInProgress.Complete(cancellationId);
+            _mutationInProgress.Complete(mutationId);
         }
     }
 

@@ -486,7 +486,7 @@ public class TurnRunner
     {
         // Tracks whether ownership of taskCts passed to the running background loop; after that
         // point an exception must not roll back or dispose it, since the task is already live.
-        var startStarted = false;
+        var backgroundStarted = false;
         try
         {
             if (ct.IsCancellationRequested)
@@ -528,7 +528,7 @@ public class TurnRunner
                 backgroundExecution,
                 snapshot.GuidanceQueue.Consume,
                 delegateDepth);
-            startStarted = true;
+            backgroundStarted = true;
 
             return Task.FromResult(new ToolResultBlock
             {
@@ -539,7 +539,7 @@ public class TurnRunner
         }
         catch
         {
-            if (!startStarted)
+            if (!backgroundStarted)
             {
                 CleanupFailedResumeStart(snapshot, rollbackSnapshot, taskCts, parentRegistration);
             }
