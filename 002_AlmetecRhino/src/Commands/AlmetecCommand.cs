@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.UI;
 using System.Runtime.InteropServices;
-using Panel = Rhino.UI.Panels;
 using Almetec.Rhino.UI;
 
 namespace Almetec.Rhino.Commands;
@@ -16,10 +15,10 @@ public class AlmetecCommand : Command
     {
         // Toggles the side panel: a second run closes a panel the first run opened.
         var id = MainPanel.PanelId;
-        if (Panel.IsPanelVisible(id))
-            Panel.ClosePanel(id);
+        if (Panels.IsPanelVisible(id))
+            Panels.ClosePanel(id);
         else
-            Panel.OpenPanel(id);
+            Panels.OpenPanel(id);
 
         return Result.Success;
     }

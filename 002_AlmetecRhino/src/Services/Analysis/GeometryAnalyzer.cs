@@ -350,8 +350,8 @@ public static class GeometryAnalyzer
 
         foreach (var (guid, curve, plane) in closedCurves)
         {
-            var closestDistanceFound = curve.ClosestPoint(createdCentroid, out var t);
-            if (closestDistanceFound)
+            var closestPointFound = curve.ClosestPoint(createdCentroid, out var t);
+            if (closestPointFound)
             {
                 var distOnCurve = createdCentroid.DistanceTo(curve.PointAt(t));
                 if (distOnCurve < closestDistance)

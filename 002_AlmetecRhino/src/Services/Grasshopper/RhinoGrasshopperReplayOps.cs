@@ -343,11 +343,11 @@ internal static class RhinoGrasshopperReplayOps
         throw new InvalidOperationException($"Node '{id}' (kind '{kind}') requires a numeric value but got {Describe(value)}.");
     }
 
-    private static double RequireDoubleValue(JsonElement value, string id, string strategy)
+    private static double RequireDoubleValue(JsonElement value, string id, string kindLabel)
     {
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number))
             return number;
-        throw new InvalidOperationException($"Node '{id}' ({strategy}) requires a numeric value but got {value.ValueKind}.");
+        throw new InvalidOperationException($"Node '{id}' ({kindLabel}) requires a numeric value but got {value.ValueKind}.");
     }
 
     private static bool RequireBool(JsonElement? value, string id, GraphNodeKind kind)
@@ -357,11 +357,11 @@ internal static class RhinoGrasshopperReplayOps
         throw new InvalidOperationException($"Node '{id}' (toggle) requires a boolean value but got {Describe(value)}.");
     }
 
-    private static bool RequireBoolValue(JsonElement value, string id, string strategy)
+    private static bool RequireBoolValue(JsonElement value, string id, string kindLabel)
     {
         if (value.ValueKind is JsonValueKind.True or JsonValueKind.False)
             return value.GetBoolean();
-        throw new InvalidOperationException($"Node '{id}' ({strategy}) requires a boolean value but got {value.ValueKind}.");
+        throw new InvalidOperationException($"Node '{id}' ({kindLabel}) requires a boolean value but got {value.ValueKind}.");
     }
 
     private static string AsString(JsonElement? value) => value switch

@@ -190,7 +190,7 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
         var renderMaterial = _doc.RenderMaterials.Find(materialInstanceId);
         if (renderMaterial is not null)
         {
-            return RhinoTimelineIdentityManager.GetRenderMaterialIdentity(renderMaterial);
+            return RhinoTimelineIdentityManager.GetRenderContentIdentity(renderMaterial);
         }
 
         return null;
@@ -210,7 +210,7 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
             return null;
         }
 
-        var identity = RhinoTimelineIdentityManager.GetRenderMaterialIdentity(renderEnvironment);
+        var identity = RhinoTimelineIdentityManager.GetRenderContentIdentity(renderEnvironment);
         if (identity is not null)
         {
             return identity;
@@ -501,7 +501,7 @@ internal sealed class RhinoEnvironmentDomain : ITimelineDomain
     {
         // Capture fails outright when an environment has no identity, because restore locates
         // existing environments by that identity.
-        return RhinoTimelineIdentityManager.GetRenderMaterialIdentity(renderEnvironment) ??
+        return RhinoTimelineIdentityManager.GetRenderContentIdentity(renderEnvironment) ??
                throw new InvalidOperationException("Rhino render environment is missing a persistent Timeline identity: " + renderEnvironment.Name);
     }
 

@@ -440,7 +440,7 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
                 .ToArray();
         }
 
-        var restoreOrdered = new List<InstanceDefinition>();
+        var deleteOrder = new List<InstanceDefinition>();
         var visiting = new HashSet<string>(StringComparer.Ordinal);
         var visited = new HashSet<string>(StringComparer.Ordinal);
 
@@ -465,7 +465,7 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
 
             visiting.Remove(identityId);
             visited.Add(identityId);
-            restoreOrdered.Add(definitionsByIdentity[identityId]);
+            deleteOrder.Add(definitionsByIdentity[identityId]);
         }
 
         // Roots are visited in ordinal name order so that two runs over the same document delete
@@ -478,8 +478,8 @@ internal sealed class RhinoInstanceDefinitionDomain : ITimelineDomain
         // VisitDefinition appends each definition only after its nested dependencies, so the list
         // runs from nested to outer. Reversing it deletes outer blocks first, which frees the
         // inner blocks' last references before their own delete is tried.
-        restoreOrdered.Reverse();
-        return restoreOrdered;
+        deleteOrder.Reverse();
+        return deleteOrder;
     }
 
     private IReadOnlyList<string> GetNestedDefinitionIdentityRefs(InstanceDefinition definition)

@@ -142,7 +142,7 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 		var geometry = detail.DetailGeometry;
 		// The bounding box corners are the page-space rectangle used to re-add the detail at the
 		// same place.
-		var viewport = geometry.GetBoundingBox(true);
+		var pageBounds = geometry.GetBoundingBox(true);
 		var viewportInfo = new ViewportInfo(detail.Viewport);
 		return new RhinoLayoutDetailView(
 			EnsureDetailIdentity(detail),
@@ -150,8 +150,8 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 			RhinoTimelineHelpers.GetViewProjection(viewportInfo),
 			geometry.IsProjectionLocked,
 			geometry.PageToModelRatio,
-			new RhinoTimelinePoint2d(viewport.Min.X, viewport.Min.Y),
-			new RhinoTimelinePoint2d(viewport.Max.X, viewport.Max.Y),
+			new RhinoTimelinePoint2d(pageBounds.Min.X, pageBounds.Min.Y),
+			new RhinoTimelinePoint2d(pageBounds.Max.X, pageBounds.Max.Y),
 			viewportInfo.ToJSON(CreateSerializationOptions()));
 	}
 

@@ -165,7 +165,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
         // restore leaves the native link as read from JSON.
         string? renderMaterialIdentity = renderMaterial is null
             ? null
-            : RhinoTimelineIdentityManager.GetRenderMaterialIdentity(renderMaterial);
+            : RhinoTimelineIdentityManager.GetRenderContentIdentity(renderMaterial);
         // Any linked render content marks the material Limited, since that link is kept through
         // render content Id only.
         if (renderMaterial is not null)
@@ -624,7 +624,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
             return null;
         }
 
-        string? actualIdentity = RhinoTimelineIdentityManager.GetRenderMaterialIdentity(byName);
+        string? actualIdentity = RhinoTimelineIdentityManager.GetRenderContentIdentity(byName);
         // A name match is accepted only when it has no identity or the same identity; a name match
         // carrying another identity throws instead of overwriting an unrelated item.
         if (actualIdentity is null || string.Equals(actualIdentity, payload.IdentityId, StringComparison.Ordinal))
@@ -820,7 +820,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
 
     private static string RequireIdentity(RenderContent content)
     {
-        return RhinoTimelineIdentityManager.GetRenderMaterialIdentity(content)
+        return RhinoTimelineIdentityManager.GetRenderContentIdentity(content)
             ?? throw new InvalidOperationException(
                 $"Rhino RenderContent is missing a persistent Timeline identity: {content.Name}");
     }

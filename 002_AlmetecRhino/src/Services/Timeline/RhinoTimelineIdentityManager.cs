@@ -634,7 +634,7 @@ internal static class RhinoTimelineIdentityManager
     /// "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx". It is not stored in a user dictionary, and an empty
     /// Guid counts as no identity.
     /// </summary>
-    public static string? GetRenderMaterialIdentity(RenderContent renderContent) =>
+    public static string? GetRenderContentIdentity(RenderContent renderContent) =>
         renderContent.Id == Guid.Empty ? null : renderContent.Id.ToString("D");
 
     public static string? GetMaterialIdentity(Material material) => GetModelComponentIdentity(material);
@@ -831,7 +831,7 @@ internal static class RhinoTimelineIdentityManager
             {
                 yield return RhinoIdentityOwner.ForRenderMaterial(
                     renderMaterial,
-                    GetRenderMaterialIdentity(renderMaterial));
+                    GetRenderContentIdentity(renderMaterial));
             }
         }
 

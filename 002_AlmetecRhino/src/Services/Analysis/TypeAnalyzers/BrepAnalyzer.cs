@@ -9,7 +9,7 @@ namespace Almetec.Rhino.Services.Analysis.TypeAnalyzers
 
         protected override string AnalyzeTyped(global::Rhino.Geometry.Brep brep, string bboxStr, bool detailed)
         {
-            var sb = new List<string>();
+            var lines = new List<string>();
 
             // Basic info
             var typeInfo = brep.IsSolid ? "closed solid" : "open";
@@ -41,15 +41,15 @@ namespace Almetec.Rhino.Services.Analysis.TypeAnalyzers
                 }
             }
 
-            sb.Add(brepInfo);
+            lines.Add(brepInfo);
 
             if (detailed && brep.Faces.Count > 0)
             {
                 var faceInfos = AnalyzeFaces(brep.Faces, MaxFaces);
-                sb.AddRange(faceInfos);
+                lines.AddRange(faceInfos);
             }
 
-            return string.Join("\n", sb);
+            return string.Join("\n", lines);
         }
 
         internal static IEnumerable<string> AnalyzeFaces(
