@@ -169,7 +169,7 @@ namespace Almetec.Core.Dwg
 		public static string ExtractAsJson(string dwgPath)
 		{
 			var result = Extract(dwgPath);
-			var serialized = System.Text.Json.JsonSerializer.Serialize(new
+			return System.Text.Json.JsonSerializer.Serialize(new
 			{
 				marks = result.Marks.Select(m => new
 				{
@@ -198,8 +198,6 @@ namespace Almetec.Core.Dwg
 					y = Math.Round(f.Y, 1)
 				})
 			});
-			
-			return serialized;
 		}
 	}
 }

@@ -114,9 +114,7 @@ public static class CodeHighlighter
 </style>";
 
         // Inject styles and set the code
-        var html = template.Replace("</body>", lightModeStyles + $"<script>setCode('{escapedCode}');</script></body>");
-
-        return html;
+        return template.Replace("</body>", lightModeStyles + $"<script>setCode('{escapedCode}');</script></body>");
     }
 
     /// <summary>

@@ -126,12 +126,10 @@ public class RhinoDocumentContextProvider : IDocumentContextProvider
             .Take(MaxLayers)
             .Select(layer =>
             {
-                var layerName = layer.Name;
-                var layerFullPath = layer.FullPath;
                 return new
                 {
-                    name = layerName,
-                    fullPath = layerFullPath,
+                    name = layer.Name,
+                    fullPath = layer.FullPath,
                     color = $"#{layer.Color.R:X2}{layer.Color.G:X2}{layer.Color.B:X2}",
                     isCurrent = layer.Index == doc.Layers.CurrentLayerIndex,
                     objectCount = objectCountsByLayerIndex.GetValueOrDefault(layer.Index)

@@ -482,9 +482,8 @@ public class ToolExecutor : IToolExecutor
 
         try
         {
-            var toolUseId = tool.Id;
             var result = await prepared.InvokeAsync(ct).ConfigureAwait(false);
-            return ToToolResult(toolUseId, result);
+            return ToToolResult(tool.Id, result);
         }
         finally
         {

@@ -133,7 +133,7 @@ public static class GrasshopperCatalogSearch
         string trimmedQuery = query.Trim();
         // Ties in score are broken by name, case-insensitively, so equal scores give a stable
         // order across runs.
-        var matches = catalog.Components
+        return catalog.Components
             .Where(e => category is null ||
                 string.Equals(e.Category, category, StringComparison.OrdinalIgnoreCase))
             .Select(e => (Entry: e, Score: Score(e, keywords, trimmedQuery)))
@@ -143,8 +143,6 @@ public static class GrasshopperCatalogSearch
             .Take(limit)
             .Select(t => t.Entry)
             .ToList();
-
-        return matches;
     }
 
     /// <summary>

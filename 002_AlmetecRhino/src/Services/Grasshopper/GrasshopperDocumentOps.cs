@@ -90,8 +90,7 @@ internal static class GrasshopperDocumentOps
         runtime.EnsureParentDirectory(target);
 
         // Tells the atomic save whether it is replacing an existing file.
-        var isOverwrite = exists;
-        if (!runtime.TryAtomicSave(active, target, isOverwrite, out var saveError))
+        if (!runtime.TryAtomicSave(active, target, exists, out var saveError))
             return FailSave(saveError ?? "Failed to save: " + target, target);
 
         // The saved path is recorded only after a successful write, so later saves without a path

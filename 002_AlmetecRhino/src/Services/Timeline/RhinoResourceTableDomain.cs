@@ -772,12 +772,11 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
                 $"Unsupported Rhino resource table blueprint format: {blueprint.Format}");
         }
 
-        RhinoResourceTableBlueprintPayload payload = JsonSerializer.Deserialize<RhinoResourceTableBlueprintPayload>(
+        return JsonSerializer.Deserialize<RhinoResourceTableBlueprintPayload>(
             blueprint.Payload,
             JsonDefaults.Options)
             ?? throw new InvalidOperationException(
                 $"Invalid Rhino resource table blueprint payload: {blueprint.IdentityId}");
-        return payload;
     }
 
     private static string ToNativeJson(CommonObject item)

@@ -229,10 +229,8 @@ public class AttachmentsView : Panel
                 : "Viewport";
             // Each remove action is bound to its own item, so pressing x removes the matching
             // attachment.
-            var capturedImage = img;
-
             var chip = CreateChip(label, Colors.DarkGray,
-                () => _viewModel.RemoveImageCommand.Execute(capturedImage));
+                () => _viewModel.RemoveImageCommand.Execute(img));
             _previewPanel.Items.Add(new StackLayoutItem(chip, expand: false));
         }
 
@@ -241,10 +239,9 @@ public class AttachmentsView : Panel
         foreach (var folderPath in folders)
         {
             var label = TruncateFolderPath(folderPath);
-            var capturedFolder = folderPath;
 
             var chip = CreateChip(label, Colors.DarkSlateGray,
-                () => _viewModel.RemoveFolderCommand.Execute(capturedFolder));
+                () => _viewModel.RemoveFolderCommand.Execute(folderPath));
             _previewPanel.Items.Add(new StackLayoutItem(chip, expand: false));
         }
 

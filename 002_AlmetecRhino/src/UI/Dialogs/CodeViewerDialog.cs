@@ -12,19 +12,18 @@ namespace Almetec.Rhino.UI.Dialogs
     {
         public CodeViewerDialog(string code, string title = "Code Viewer", bool? isDarkMode = null)
         {
-            var dlg = this;
             // A null code becomes an empty string, so the viewer and the copy handler never see
             // null.
             var currentCode = code ?? string.Empty;
 
-            dlg.Title = title;
-            dlg.MinimumSize = new Size(600, 500);
-            dlg.Size = new Size(800, 600);
-            dlg.Resizable = true;
+            Title = title;
+            MinimumSize = new Size(600, 500);
+            Size = new Size(800, 600);
+            Resizable = true;
 
             // Use passed theme, or detect it, default to dark if detection fails
             bool dark = isDarkMode ?? DetectDarkTheme();
-            dlg.BackgroundColor = dark ? Color.FromArgb(30, 30, 30) : Color.FromArgb(245, 245, 245);
+            BackgroundColor = dark ? Color.FromArgb(30, 30, 30) : Color.FromArgb(245, 245, 245);
 
             // Try to create WebView for highlighted view, fallback to TextArea
             Control codeView;
@@ -66,7 +65,7 @@ namespace Almetec.Rhino.UI.Dialogs
 
             // The null item with expand: true is a spacer that pushes Copy and Close to the right
             // edge.
-            dlg.Content = new StackLayout
+            Content = new StackLayout
             {
                 Padding = new Padding(16),
                 Spacing = 12,
@@ -90,8 +89,8 @@ namespace Almetec.Rhino.UI.Dialogs
 
             // Close is both the default and the abort button, so Enter and Escape both close the
             // viewer.
-            dlg.DefaultButton = closeButton;
-            dlg.AbortButton = closeButton;
+            DefaultButton = closeButton;
+            AbortButton = closeButton;
         }
 
         /// <summary>
