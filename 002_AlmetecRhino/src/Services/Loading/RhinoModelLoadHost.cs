@@ -14,7 +14,7 @@ using Almetec.Core.Dwg;
 
 namespace Almetec.Rhino.Services.Loading
 {
-    // Block link / import host primitive (mcp_master_definition.md §3.7).
+    // Block link / import host primitive.
     // Loads .3dm/.dwg/.dxf either as an embedded block (InstanceDefinition + InstanceObject)
     // or as an unencapsulated import (free objects on a dedicated layer). DWG/DXF come in via
     // RhinoCommon's headless FileIO importer — no interactive Eto command, no BakeUnattended
