@@ -144,7 +144,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
             RhinoTimelineHelpers.NormalizeOptional(renderMaterial.Notes),
             RhinoTimelineHelpers.NormalizeOptional(renderMaterial.Tags));
 
-        // Render content payloads are always Limited and carry both limitation notes, joined by a
+        // Render content payloads are always Partial and carry both limitation notes, joined by a
         // space.
         return new RhinoResourceTableBlueprintPayload(
             PayloadVersion,
@@ -166,7 +166,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
         string? renderMaterialIdentity = renderMaterial is null
             ? null
             : RhinoTimelineIdentityManager.GetRenderContentIdentity(renderMaterial);
-        // Any linked render content marks the material Limited, since that link is kept through
+        // Any linked render content marks the material Partial, since that link is kept through
         // render content Id only.
         if (renderMaterial is not null)
         {
@@ -255,7 +255,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
             : RhinoTimelineIdentityManager.GetDimensionStyleIdentity(parent);
         List<string> limitations = new();
         // A parent that exists but has no identity cannot be relinked later, so the payload is
-        // marked Limited.
+        // marked Partial.
         if (parent is not null && parentIdentity is null)
         {
             limitations.Add($"Dimension style '{dimensionStyle.Name}' parent '{parent.Name}' is missing a Timeline identity.");
@@ -404,7 +404,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
         {
             // The render content link is resolved against the live document, which works only
             // because render contents were restored first. An unresolved link becomes Guid.Empty
-            // for a Limited payload and throws for a Full one.
+            // for a Partial payload and throws for a Full one.
             material.RenderMaterialInstanceId = ResolveRenderContentId(payload, definition.RenderContentRef);
         }
 
@@ -868,7 +868,7 @@ internal sealed partial class RhinoResourceTableDomain : ITimelineDomain
     }
 
     /// <summary>
-    /// Full only when no limitation was recorded; one or more gives Limited.
+    /// Full only when no limitation was recorded; one or more gives Partial.
     /// </summary>
     private static TimelineRestoreFidelity GetFidelity(IReadOnlyList<string> limitations)
     {

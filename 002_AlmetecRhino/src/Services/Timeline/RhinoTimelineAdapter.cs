@@ -724,7 +724,7 @@ public sealed class RhinoTimelineAdapter : ITimelineAdapter, IDisposable
         });
 
     /// <summary>
-    /// Object records keep the fixed domain id and FullContainer fidelity; the other formats take
+    /// Object records keep the fixed domain id and Full fidelity; the other formats take
     /// their domain id and fidelity from the JSON payload, except display and environment whose
     /// domain ids are fixed here.
     /// </summary>
