@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Almetec.Core.Enums;
 using Almetec.Core.Models;
 
@@ -5,13 +6,14 @@ namespace Almetec.Core.Services;
 
 /// <summary>
 /// Holds the agent chat's conversations: the active one in memory, all of them in the store.
-/// A new conversation is written to the store on its first save.
+/// A new conversation is written to the store on its first save. Turn events save from the agent's
+/// thread while the panel reads and switches from the UI thread, so the summaries are concurrent.
 /// </summary>
 public class ConversationManager
 {
     private const int TitleLength = 40;
     private readonly IConversationStore _store;
-    private readonly Dictionary<Guid, ConversationState.Summary> _summaries = new();
+    private readonly ConcurrentDictionary<Guid, ConversationState.Summary> _summaries = new();
 
     public ConversationState ActiveState { get; private set; } = NewState();
 
@@ -88,7 +90,7 @@ public class ConversationManager
     /// </summary>
     public bool DeleteCurrent()
     {
-        var deleted = _summaries.Remove(ActiveId);
+        var deleted = _summaries.TryRemove(ActiveId, out _);
         if (deleted)
             _store.Delete(ActiveId.ToString());
 
