@@ -30,6 +30,12 @@ public static class PlugInHost
     public static string ApiUrl { get; private set; } = "";
     public static int LocalPort { get; private set; }
 
+    /// <summary>
+    /// Agent runs begun and not yet unwound. A run reports "Connecting" as it begins and a null
+    /// status as it ends, after TurnCompleted; a run begun in between shares its turn state.
+    /// </summary>
+    public static int OpenRuns;
+
     [ModuleInitializer]
     internal static void UseOwnHome()
     {
@@ -57,6 +63,8 @@ public static class PlugInHost
             RhinoDoc.Create(null);
             global::Rhino.PlugIns.PlugIn.LoadPlugIn(new global::Grasshopper.Plugin.GrasshopperPlugIn(), out _);
             global::Rhino.PlugIns.PlugIn.LoadPlugIn(new AlmetecPlugIn(), out _);
+            Almetec.Core.DI.ServiceContainer.Instance.Resolve<Almetec.Core.Services.Execution.IAgenticService>().StatusChanged +=
+                (_, status) => Interlocked.Add(ref OpenRuns, status == "Connecting" ? 1 : status == null ? -1 : 0);
             AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
         }
     }

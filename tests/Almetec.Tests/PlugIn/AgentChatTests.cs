@@ -14,7 +14,7 @@ public class AgentChatTests
     private static async Task<AgentViewModel> ViewModel()
     {
         await PlugInHost.EnsureLoggedInAsync();
-        await Until(() => !ServiceContainer.Instance.Resolve<IAgenticService>().HasActiveTurn);
+        await Until(() => PlugInHost.OpenRuns == 0);
         var vm = ServiceContainer.Instance.Resolve<AgentViewModel>();
         vm.CreateNewConversation();
         return vm;
@@ -36,7 +36,7 @@ public class AgentChatTests
         vm.InputText = text;
         vm.Send.Execute(null);
         if (wait)
-            await Until(() => !vm.IsProcessing && vm.DisplayMessages.Count > count && vm.DisplayMessages.Last().Role != MessageRole.User, 30,
+            await Until(() => PlugInHost.OpenRuns == 0 && !vm.IsProcessing && vm.DisplayMessages.Count > count && vm.DisplayMessages.Last().Role != MessageRole.User, 30,
                 () => string.Join(" | ", vm.DisplayMessages.Select(m => m.Role + ": " + m.Content)));
     }
 
@@ -74,7 +74,7 @@ public class AgentChatTests
         await Send(vm, SlowCode, wait: false);
         await Until(() => agent.HasActiveTurn);
         await Send(vm, "use red please", wait: false);
-        await Until(() => !agent.HasActiveTurn);
+        await Until(() => PlugInHost.OpenRuns == 0);
         var api = ServiceContainer.Instance.Resolve<ConversationManager>().ActiveState.Messages.Select(m => m.ToJsonElement().GetRawText());
         Assert.Contains(api, m => m.Contains("[User Guidance]: use red please"));
 
