@@ -121,6 +121,11 @@ public sealed class TimelineServiceTests
 
         await timeline.RestoreAsync(new TimelineRestoreRequest(scaled, true), None);
         Assert.Equal(0.01, Assert.Single(Assert.Single(doc.Views.GetPageViews()).GetDetailViews()).DetailGeometry.PageToModelRatio, 6);
+
+        Assert.True(doc.Views.GetPageViews()[0].Close());
+        await timeline.RestoreAsync(new TimelineRestoreRequest(scaled, true), None);
+        await timeline.RestoreAsync(new TimelineRestoreRequest(scaled, true), None);
+        Assert.Single(doc.Views.GetPageViews());
     }
 
     [Fact]

@@ -71,13 +71,16 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 		// never removed; only pages listed in the document's managed identity list are considered,
 		// so pages never written there stay untouched.
 		PruneManagedOrphans(targetIdentityIds);
+		var restoredPageIdentityIds = new HashSet<string>(StringComparer.Ordinal);
 		foreach (var payload in orderedPayloads)
 		{
-			RestoreLayout(payload);
+			restoredPageIdentityIds.Add(RestoreLayout(payload));
 		}
-		// The list is written only after every layout restored; if a restore throws midway, the
-		// previous list stays and the next prune still sees the old set.
-		WriteManagedLayoutIdentities(targetIdentityIds);
+		// The list holds the ids the restored pages have now, so a page re-added under a new main
+		// viewport id is still pruned by the next restore. It is written only after every layout
+		// restored; if a restore throws midway, the previous list stays and the next prune still
+		// sees the old set.
+		WriteManagedLayoutIdentities(restoredPageIdentityIds);
 		RestoredIdentityIds = orderedPayloads.Select(static payload => payload.IdentityId).ToArray();
 	}
 
@@ -155,7 +158,7 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 			viewportInfo.ToJSON(CreateSerializationOptions()));
 	}
 
-	private void RestoreLayout(RhinoLayoutBlueprintPayload payload)
+	private string RestoreLayout(RhinoLayoutBlueprintPayload payload)
 	{
 		// An existing page with the same main viewport id is updated in place; otherwise a new
 		// page is added.
@@ -169,6 +172,7 @@ internal sealed class RhinoLayoutDomain : ITimelineDomain
 			RestoreDetail(pageView, detail);
 		}
 		_doc.Views.Redraw();
+		return CreateIdentity(pageView);
 	}
 
 	private RhinoPageView AddPageView(RhinoLayoutBlueprintPayload payload)
