@@ -12,14 +12,13 @@ internal static class RhinoTimelineObjectRestorer
         IReadOnlyList<RhinoTimelineObjectStateReader.RhinoRestorableObjectState> objectStates)
     {
         var addedObjects = new List<Guid>(objectStates.Count);
+        // The scope is created before the try, so on failure the rollback in the catch still runs
+        // with the layers unlocked and can delete objects added onto locked layers. Dispose then
+        // restores each layer's captured lock flag by Id, and skips layers that no longer exist.
+        using var unlockedLayers = RestoreLayerLockScope.Unlock(doc);
 
         try
         {
-            // The scope is created inside the try, so on failure the rollback in the catch runs
-            // after Dispose has already put the layer locks back. Dispose restores each layer's
-            // captured lock flag by Id, and skips layers that no longer exist.
-            using var unlockedLayers = RestoreLayerLockScope.Unlock(doc);
-
             var existingObjects = EnumerateManagedDocumentObjects(doc);
             var plan = TimelineIdentityReconcilePlanner.CreatePlan(
                 activeIdentityIds: existingObjects.Select(item => item.IdentityId).ToArray(),
